@@ -58,13 +58,13 @@ namespace WeChatWeb
                             WeChatProc.Access_token access_token = WeChatProc.Access_token.GetAccess_token();
                             string strAccess_token = access_token.access_token;
 
-                            success = WeChatProc.WeChatMsg.WeChatSetLocationCache.SetMenuToWeChat(ref errmsg, ref filename, strAccess_token, PostData);
+                            success = WeChatProc.WeChatMsg.WeChatSetLocationCache.SetMenuToWeChat(out errmsg, out filename, strAccess_token, PostData);
                             break;
                         case "SetMenu":
-                            success = WeChatProc.WeChatMsg.WeChatSetLocationCache.SetMenu(ref errmsg, ref filename);
+                            success = WeChatProc.WeChatMsg.WeChatSetLocationCache.SetMenu(out errmsg, out filename);
                             break;
                         case "SetUserAttention":
-                            success = WeChatProc.WeChatMsg.WeChatSetLocationCache.SetUserAttention(ref errmsg, ref filename);
+                            success = WeChatProc.WeChatMsg.WeChatSetLocationCache.SetUserAttention(out errmsg, out filename);
                             break;
                         default:
                             break;

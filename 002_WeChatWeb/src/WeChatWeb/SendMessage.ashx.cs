@@ -234,7 +234,7 @@ namespace WeChatWeb
 
             //发送微信
             string MessageID = string.Empty;
-            bool flag = WeChatSendMassage.SendMessage_WX(ref errmsg, ref MessageID, dataModel, notifyagent);
+            bool flag = WeChatSendMassage.SendMessage_WX(out errmsg, out MessageID, dataModel, notifyagent);
             if (!flag)
             {
                 respXml = SpellFailXml("logic", errmsg);
@@ -324,7 +324,7 @@ namespace WeChatWeb
 
             //发送微信
             string MessageID = string.Empty;
-            bool flag = WeChatSendMassage.SendMessage_CentUsed(ref errmsg, ref MessageID, dataModel, notifyagent);
+            bool flag = WeChatSendMassage.SendMessage_CentUsed(out errmsg, out MessageID, dataModel, notifyagent);
             if (!flag)
             {
                 respXml = SpellFailXml("logic", errmsg);
@@ -395,7 +395,7 @@ namespace WeChatWeb
             //发送微信
             string MessageID = string.Empty;
             string returnOpenId = string.Empty;
-            bool flag = WeChatSendMassage.GetOpenid(ref errmsg, ref returnOpenId, dataModel);
+            bool flag = WeChatSendMassage.GetOpenid(out errmsg, out returnOpenId, dataModel);
             if (!flag)
             {
                 respXml = SpellFailXml("logic", errmsg);

@@ -19,7 +19,7 @@ namespace WeChatWeb
 
 
             string temp = string.Empty;
-            bool s = CommonFunction.SendHttpGetRequest(ref errmsg, url, ref temp);
+            bool s = CommonFunction.SendHttpGetRequest(out errmsg, url, out temp);
 
             Response.Write((s ? temp : errmsg));
             

@@ -48,7 +48,7 @@ namespace WeChatWeb
                 WeChatParamInfo paramInfo = JsonConvert.DeserializeObject<WeChatParamInfo>(PostData);
 
 
-                CommonFunction.InterfaceLog.Error("WeChatUser-Request.Exception", paramInfo.optype, "Exception", "2222");
+                CommonFunction.InterfaceLog.Error("WeChatUser-Request.Exception", paramInfo?.optype, "Exception", "2222");
 
 
                 if (paramInfo == null || string.IsNullOrEmpty(paramInfo.optype) || !context.Request.HttpMethod.ToUpper().Equals("POST"))
@@ -264,7 +264,7 @@ namespace WeChatWeb
                      "&code=" + tpcode + "&grant_type=authorization_code";
             string recvData = string.Empty;
 
-            success = CommonFunction.SendHttpGetRequest(ref msg, url, ref recvData);
+            success = CommonFunction.SendHttpGetRequest(out msg, url, out recvData);
             CommonFunction.BfLog.Error("WeChatUser.ashx-GetWeChatOpenId", msg);
 
             if (success)
@@ -294,7 +294,7 @@ namespace WeChatWeb
             string url = @"https://api.weixin.qq.com/sns/userinfo?access_token=" + access_token +
            "&openid=" + openid + "&lang=zh_CN";
 
-            success = CommonFunction.SendHttpGetRequest(ref msg, url, ref recvData);
+            success = CommonFunction.SendHttpGetRequest(out msg, url, out recvData);
 
             CommonFunction.BfLog.Error("WeChatUser.ashx-GetWeChatUnionId", recvData, msg);
             if (success)

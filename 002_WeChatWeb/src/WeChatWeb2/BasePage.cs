@@ -60,7 +60,7 @@ public class BasePage : System.Web.UI.Page
         string t = string.Empty;
         string callbackUrl = HttpContext.Current.Request.Url.AbsoluteUri.ToString();
         string msg = string.Empty;
-        bool bFlag = oauth2.ZPageCallbackNew(this.Page, callbackUrl, ref zReturnOpenId, ref msg);
+        bool bFlag = oauth2.ZPageCallbackNew(this.Page, callbackUrl, out zReturnOpenId, out msg);
         if (!bFlag)
         {
             if (!string.IsNullOrEmpty(msg))

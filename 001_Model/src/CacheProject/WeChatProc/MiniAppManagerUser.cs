@@ -1,6 +1,5 @@
 using BFLogFactory;
-using CrmBaseClass;
-using LitJson;
+using static WeChatProc.CrmBaseClass;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using BravaLia.CrmWeb.Prom;
 
 namespace WeChatProc.WeChatMsg
 {

@@ -46,7 +46,7 @@ namespace WeChatWeb
                 CommonFunction.InterfaceLog.Info("APPHandle.ashx-Request", urlQuery, strReqJson);
                 if (context.Request.HttpMethod == "POST")
                 {
-                    retFlag = CommonFunction.SendHttpPostRequest(ref rtdata, interfaceUrl, strReqJson, ref strRspJson);
+                    retFlag = CommonFunction.SendHttpPostRequest(out rtdata, interfaceUrl, strReqJson, out strRspJson);
                 }
                 if (!retFlag)
                 {

@@ -98,7 +98,7 @@ namespace WeChatWeb
 
                     //文本消息回复
                     string errMsg = "";
-                    string result1 = WeChatInterface.ReplyMsg(ref errMsg, sMsg);
+                    string result1 = WeChatInterface.ReplyMsg(out errMsg, sMsg);
                     if (errMsg.Length > 0)
                     {
                         context.Response.Write("");

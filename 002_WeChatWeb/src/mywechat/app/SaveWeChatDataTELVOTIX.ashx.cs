@@ -117,10 +117,10 @@ namespace WeChatWeb
                                 procResult = true;
                                 break;
                             case "SetMenu":
-                                procResult = WeChatProc.WeChatMsg.WeChatSetLocationCache.SetMenu(ref strErrMsg, ref strErrLog);
+                                procResult = WeChatProc.WeChatMsg.WeChatSetLocationCache.SetMenu(out strErrMsg, out strErrLog);
                                 break;
                             case "SetUserAttention":
-                                procResult = WeChatProc.WeChatMsg.WeChatSetLocationCache.SetUserAttention(ref strErrMsg, ref strErrLog);
+                                procResult = WeChatProc.WeChatMsg.WeChatSetLocationCache.SetUserAttention(out strErrMsg, out strErrLog);
                                 break;
                             default:
 

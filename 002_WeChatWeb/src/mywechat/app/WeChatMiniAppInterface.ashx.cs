@@ -117,7 +117,7 @@ namespace WeChatWeb
                     }
                     else
                     {
-                        retval = MiniAppManagerInterface.RequestToServer(basePath, sReqData, ref sResponseData, ref msg);
+                        retval = MiniAppManagerInterface.RequestToServer(basePath, sReqData, out sResponseData, out msg);
                     }                    
                     if (!retval && retcode != 3)
                     {
@@ -180,7 +180,7 @@ namespace WeChatWeb
                     }
                 }
                 if (isrun){
-                    retval = MiniAppManagerInterface.RequestToServer(url, sReqData, ref sResponseData, ref msg);
+                    retval = MiniAppManagerInterface.RequestToServer(url, sReqData, out sResponseData, out msg);
                     if (retval)
                     {
                         retcode = 0;

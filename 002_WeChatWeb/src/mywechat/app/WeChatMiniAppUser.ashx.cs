@@ -124,7 +124,7 @@ namespace WeChatWeb
                 resultInfo.info = "缺少登陆令牌，请刷新或重新登陆";
                 return;
             }
-            MiniAppManagerUser.MiniAppGetUserLoginToken(outerInterface, bodyParam, ref resultInfo);
+            MiniAppManagerUser.MiniAppGetUserLoginToken(outerInterface, bodyParam, out resultInfo);
         }
 
         public void MiniAppGetUserPhone(MiniAppOuterInterfaceParam outerInterface, out CrmAppInterface resultInfo)
@@ -141,7 +141,7 @@ namespace WeChatWeb
                 resultInfo.info = "缺少登陆令牌，请刷新或重新登陆";
                 return;
             }
-            MiniAppManagerUser.MiniAppGetUserPhone(outerInterface, bodyParam, ref resultInfo);
+            MiniAppManagerUser.MiniAppGetUserPhone(outerInterface, bodyParam, out resultInfo);
         }
 
         public void MiniAppGetUserPhoneXJYH(MiniAppOuterInterfaceParam outerInterface, out CrmAppInterface resultInfo)
@@ -158,7 +158,7 @@ namespace WeChatWeb
                 resultInfo.info = "缺少登陆令牌，请刷新或重新登陆";
                 return;
             }
-            MiniAppManagerUser.MiniAppGetUserPhone_xjyh(outerInterface, bodyParam, ref resultInfo, 0);
+            MiniAppManagerUser.MiniAppGetUserPhone_torretro(outerInterface, bodyParam, out resultInfo, 0);
         }
 
         public void MiniAppGetUserRunData(MiniAppOuterInterfaceParam outerInterface, out CrmAppInterface resultInfo)
@@ -175,7 +175,7 @@ namespace WeChatWeb
                 resultInfo.info = "缺少登陆令牌，请刷新或重新登陆";
                 return;
             }
-            MiniAppManagerUser.MiniAppGetUserRunData(outerInterface,bodyParam,ref resultInfo);
+            MiniAppManagerUser.MiniAppGetUserRunData(outerInterface,bodyParam,out resultInfo);
         }
 
         public static int ConvertDateTimeInt(System.DateTime time)

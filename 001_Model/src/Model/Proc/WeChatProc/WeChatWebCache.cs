@@ -60,7 +60,7 @@ namespace WeChatProc
         /// <returns></returns>
         protected T GetCache<T>(string key, params string[] values) where T : class
         {
-            string cacheKey = "WeCaht_" + key + "_" + String.Join("_", values);
+            string cacheKey = "BLL_" + key + "_" + String.Join("_", values);
             return HttpRuntime.Cache[cacheKey] as T;
         }
     }

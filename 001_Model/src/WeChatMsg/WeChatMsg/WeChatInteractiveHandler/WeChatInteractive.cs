@@ -250,7 +250,7 @@ namespace WeChatProc.WeChatMsg
             }
             else
             {
-                spath = AppDomain.CurrentDomain.BaseDirectory + path.Replace("/", "\\");
+                spath = AppDomain.CurrentDomain.BaseDirectory + path.Replace('/', System.IO.Path.DirectorySeparatorChar);
             }
             if (!System.IO.Directory.Exists(spath))
             {

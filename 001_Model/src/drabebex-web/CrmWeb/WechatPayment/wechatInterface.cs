@@ -1,7 +1,5 @@
-using BFLogInterface;
 using BravaLia.Pub;
-using CrmBaseClass;
-using LitJson;
+using static WeChatProc.CrmBaseClass;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -26,7 +24,7 @@ namespace WeChatProc.WeChatMsg
                 if (!string.IsNullOrEmpty(AppDomain.CurrentDomain.BaseDirectory))
                 {
                     //本地调试
-                    m_fileServer = AppDomain.CurrentDomain.BaseDirectory + "\\WeChatData\\";
+                    m_fileServer = AppDomain.CurrentDomain.BaseDirectory + "/WeChatData/";
                 }
                 else
                 {

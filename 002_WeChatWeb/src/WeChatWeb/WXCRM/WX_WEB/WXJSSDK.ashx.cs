@@ -146,7 +146,7 @@ namespace WXCRM.WX_WEB
                                     configs.url = rtdata;
                                     configs = JsonConvert.DeserializeObject<WeiXinJSSDKConfig>(rtdata);
 
-                                    flag = WeChatPromShareProc.GetConfigShareProc(ref str, ref ErrorMsg, ref configs,configs.url);
+                                    flag = WeChatPromShareProc.GetConfigShareProc(out str, out ErrorMsg, out configs,configs.url);
                                     CommonFunction.BfLog.Error("\r\n\r\n<--" + "function:" + context.Request["func"] + "获取:" + openid + "ErrorMsg=" + ErrorMsg + ",msg=" + str);
                                     if (flag)
                                     {
@@ -166,7 +166,7 @@ namespace WXCRM.WX_WEB
                                 //卡券领取
                                 case "addCard":
                                     WeiXinJSSDKAddCardConfig addcardconf = new WeiXinJSSDKAddCardConfig();
-                                    flag = WeChatAddCard.GetAddCard(ref str, ref ErrorMsg, ref addcardconf);
+                                    flag = WeChatAddCard.GetAddCard(out str, out ErrorMsg, out addcardconf);
                                     if (flag)
                                     {
                                         em.errCode = 0;

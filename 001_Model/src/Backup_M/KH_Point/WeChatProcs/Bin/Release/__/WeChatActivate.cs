@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Text.RegularExpressions;
-using CommonFunction;
+using static WeChatProc.CommonFunction;
 using Newtonsoft.Json;
 
 namespace WeChatProc

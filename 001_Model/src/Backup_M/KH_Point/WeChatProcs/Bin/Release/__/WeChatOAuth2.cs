@@ -1,4 +1,4 @@
-using CommonFunction;
+using static WeChatProc.CommonFunction;
 using Newtonsoft.Json;
 using System;
 using System.Text;

@@ -6,11 +6,11 @@ using System.Linq;//分组
 using System.Security.Cryptography;
 
 using Newtonsoft.Json;
-using CrmBaseClass;
+using static WeChatProc.CrmBaseClass;
 
 using WeChatProc;
 using System.Runtime.CompilerServices;
-using CommonFunction;
+using static WeChatProc.CommonFunction;
 
 namespace WeChatProc
 {

@@ -5,7 +5,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
-using CrmBaseClass;
+using static WeChatProc.CrmBaseClass;
 
 namespace WeChatProc.WeChatPlat
 {
