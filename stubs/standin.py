@@ -185,7 +185,7 @@ def pay_sign(fields, key):
     return hashlib.md5((s + "&key=" + key).encode("utf-8")).hexdigest().upper()
 
 
-def wechat_pay(path, body):
+def wechat_pay(body):
     def xml(fields):
         return "<xml>" + "".join("<%s><![CDATA[%s]]></%s>" % (k, v, k) for k, v in fields.items()) + "</xml>"
     try:
@@ -370,7 +370,7 @@ class Handler(BaseHTTPRequestHandler):
             if path == "/api/file/uploadFileBase64":
                 return self.reply(200, telvotix(q, body))
             if path == "/tools/authcodetoopenid":
-                return self.reply(200, wechat_pay(path, body), "text/xml; charset=utf-8")
+                return self.reply(200, wechat_pay(body), "text/xml; charset=utf-8")
             return self.reply(200, wechat(path, q, body))
 
 

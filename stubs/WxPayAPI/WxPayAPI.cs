@@ -2,7 +2,6 @@
 // 按调用方与微信支付公开的签名规则编写，不是腾讯的原代码。
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 
@@ -41,10 +40,7 @@ namespace WxPayAPI
                 }
             }
             sb.Append("key=").Append(key);
-            using (MD5 md5 = MD5.Create())
-            {
-                return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(sb.ToString()))).Replace("-", "");
-            }
+            return WeChatProc.CommonFunction.MD5Encrypt(sb.ToString());
         }
 
         public string ToXml()

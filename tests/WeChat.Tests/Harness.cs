@@ -151,10 +151,5 @@ namespace WeChat.Tests
         {
             using (MD5 md5 = MD5.Create()) return Hex(md5.ComputeHash(Encoding.UTF8.GetBytes(s)));
         }
-
-        public static JObject User(int index)
-        {
-            return (JObject)Data["users"][index];
-        }
     }
 }

@@ -35,8 +35,7 @@ namespace WeChat.Tests
             Assert.Equal(0, Status(5));   // 无openId，跳过
             Assert.Equal(3, Status(6));   // 其他错误(无模板)
 
-            JObject[] sent = Site.MessagesTo("oFAN1_member_0001").Select(m => (JObject)m["message"])
-                .Where(m => ((string)m["template_id"]).StartsWith("TPL_COUPON") || ((string)m["template_id"]).StartsWith("TPL_HYK") || (string)m["template_id"] == "TPL_CUSTOM_GRADE").ToArray();
+            JObject[] sent = Site.MessagesTo("oFAN1_member_0001").Select(m => (JObject)m["message"]).ToArray();
             JObject coupon = sent.First(m => (string)m["template_id"] == "TPL_COUPON_ACCOUNT");
             Assert.Equal(new[] { "first", "accountType", "account", "amount", "result", "remark" }, ((JObject)coupon["data"]).Properties().Select(p => p.Name));
             Assert.Equal("\n感谢惠顾", (string)coupon["data"]["remark"]["value"]);
