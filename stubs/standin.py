@@ -7,7 +7,8 @@ One server on 127.0.0.1:8091, Python 3 standard library only, working from stubs
      Sign-in (OAuth) and payment are plain stand-ins: a code maps to a user of the data.
   2. The CRM interface service: WXHandler.ashx, WeChatInteractiveHandler.ashx, AppHandler.ashx (?service=...),
      answering in the envelope {apiStatus, sysStatus, data, info}.
-  3. The SMS SOAP service (ServiceSms.asmx, SendSMS_CY): keeps each message in an outbox, answers "0".
+  3. The SMS SOAP service (ServiceSms.asmx, SendSMS_CY): keeps each message in an outbox, answers "0"
+     ("-1" for a wrong account, "-2" for a number on its sms_blocked list).
   4. The TELVOTIX platform's image API (/api/file/uploadFileBase64): checks verifycode, keeps the files.
 Everything it receives is kept and served at GET /_received (JSON, newest last); GET /_state shows
 what it holds (menu, template queue, cards, SMS outbox); kept files are served at GET /files/<name>.
@@ -297,6 +298,8 @@ def sms(body, action):
     field = lambda n: (node.findtext("t:" + n, "", ns) if node is not None else "")
     if DATA["sms_accounts"].get(field("_loginName")) != field("_loginCode") or not field("_loginName"):
         result = "-1"
+    elif field("_mobiles") in DATA["sms_blocked"]:
+        result = "-2"
     else:
         STATE["sms_outbox"].append({"mobiles": field("_mobiles"), "content": field("_smsContent"),
                                     "sendTime": field("_sendTime"), "account": field("_loginName")})

@@ -70,6 +70,8 @@ namespace WeChat.Tests
             string unknown = Packet("0599", "<bfcrm_req><openid>" + Member + "</openid></bfcrm_req>");
             Assert.Contains("<fail_type>serverproc</fail_type>", unknown);
             Assert.Contains("0599功能代码不存在", unknown);
+            //包头长度为包体的字节数
+            Assert.Equal(Encoding.UTF8.GetByteCount(unknown) - 16, int.Parse(unknown.Substring(8, 8)));
         }
 
         [Fact]

@@ -47,6 +47,10 @@ namespace WeChat.Tests
             JObject unknownCode = Site.Post(User, "{\"optype\":\"getsecoundid\",\"code\":\"NO_SUCH_CODE\"}").Json;
             Assert.Equal("1", (string)unknownCode["code"]);
             Assert.Equal("微信会员信息获取失败", (string)unknownCode["msg"]);
+            //没有temptoken时微信不给用户信息
+            JObject noToken = Site.Post(User, "{\"optype\":\"getfirstid\",\"secoundId\":\"oFAN1_member_0001\",\"temptoken\":\"\"}").Json;
+            Assert.Equal("1", (string)noToken["code"]);
+            Assert.StartsWith("微信会员信息获取失败,", (string)noToken["msg"]);
 
             Assert.Equal("请求类型无效", (string)Site.Post(User, "{\"optype\":\"getsomething\"}").Json["msg"]);
             Assert.Equal("参数无效", (string)Site.Get(User).Json["msg"]);

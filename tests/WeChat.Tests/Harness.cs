@@ -60,6 +60,36 @@ namespace WeChat.Tests
             }
         }
 
+        /// <summary>
+        /// 进程内调用时临时改写 appSettings(键、值成对)，action 执行后恢复；
+        /// Mono 每次读 AppSettings 都由缓存的 Configuration 生成，这里改的是它的 appSettings 节
+        /// </summary>
+        public static void WithSettings(Action action, params string[] keyValues)
+        {
+            object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            Configuration config = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(system);
+            KeyValueConfigurationCollection settings = config.AppSettings.Settings;
+            string[] old = new string[keyValues.Length];
+            try
+            {
+                for (int i = 0; i < keyValues.Length; i += 2)
+                {
+                    old[i] = settings[keyValues[i]] == null ? null : settings[keyValues[i]].Value;
+                    settings.Remove(keyValues[i]);
+                    settings.Add(keyValues[i], keyValues[i + 1]);
+                }
+                action();
+            }
+            finally
+            {
+                for (int i = 0; i < keyValues.Length; i += 2)
+                {
+                    settings.Remove(keyValues[i]);
+                    if (old[i] != null) settings.Add(keyValues[i], old[i]);
+                }
+            }
+        }
+
         public static string SiteFile(string relative)
         {
             return Path.Combine(Root, "002_WeChatWeb", "src", relative);

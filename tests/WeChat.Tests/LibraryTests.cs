@@ -82,7 +82,8 @@ namespace WeChat.Tests
 
             JObject sms = (JObject)Site.State()["sms_outbox"].Last();
             Assert.Equal("13812345678", (string)sms["mobiles"]);
-            Assert.Equal("女神节快乐", (string)sms["content"]);
+            Assert.Matches("^\\d{6}$", yzm);
+            Assert.Equal("您的验证码是" + yzm, (string)sms["content"]);
             Assert.Equal("YOUR_SMS_ACCOUNT", (string)sms["account"]);
         }
 
@@ -94,6 +95,10 @@ namespace WeChat.Tests
             Assert.Equal("手机号不符合规则", msg);
             Assert.False(WeChatSendIdentifyCode.PromSendMsg(out msg, "oFAN1_member_0001", "", out yzm));
             Assert.Equal("手机号不能为空", msg);
+            //短信服务拒发
+            Assert.False(WeChatSendIdentifyCode.PromSendMsg(out msg, "oFAN1_member_0001", "13900009999", out yzm));
+            Assert.Equal("验证码发送失败", msg);
+            Assert.Equal("", yzm);
         }
 
         static List<UploadFileBase64Info> Images(params byte[][] contents)
@@ -156,13 +161,21 @@ namespace WeChat.Tests
             cache.Store("[{\"name\":\"扫码\"}]", 1, 0);
 
             string result, msg;
-            cache.WeChatGetNavigation("{\"publicid\":1,\"data\":{\"homeType\":2}}", out result, out msg);
+            Assert.True(cache.WeChatGetNavigation("{\"publicid\":1,\"data\":{\"homeType\":2}}", out result, out msg));
             Assert.Equal("[{\"name\":\"首页\"}]", result);
-            cache.WeChatGetNavigation("{\"publicid\":1}", out result, out msg);
+            Assert.True(cache.WeChatGetNavigation("{\"publicid\":1}", out result, out msg));
             Assert.Equal("[{\"name\":\"扫码\"}]", result);
 
-            cache.WeChatGetNavigation("", out result, out msg);
+            Assert.False(cache.WeChatGetNavigation("{\"publicid\":3}", out result, out msg));
+            Assert.False(cache.WeChatGetNavigation("", out result, out msg));
             Assert.Equal("", result);
+        }
+
+        [Fact]
+        public void ServerCache_TimeoutZeroNeverExpires()
+        {
+            ServerCacheProc.AddCache("WeChatGetAPPIDS1", 0, "cached", "10", "2");
+            Assert.Equal("cached", ServerCacheProc.GetCache<string>("WeChatGetAPPIDS1", "10", "2"));
         }
     }
 }

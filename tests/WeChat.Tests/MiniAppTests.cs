@@ -30,9 +30,15 @@ namespace WeChat.Tests
             }
         }
 
-        static JObject Call(string handler, string service, JObject data, int checkLogin = 1, string token = "", string ver = "1.0")
+        //小程序的签名：MD5(密钥 + 去掉空格的data + timestamp + unionid + 密钥)，大写
+        static string Sign(JObject data)
         {
-            JObject body = new JObject { ["ver"] = ver, ["publicid"] = 9001, ["checkLogin"] = checkLogin, ["token"] = token, ["timestamp"] = 1796900000, ["data"] = data };
+            return Site.Md5("YOUR_SIGN_KEY" + data.ToString(Formatting.None).Replace(" ", "") + "1796900000" + "YOUR_SIGN_KEY").ToUpper();
+        }
+
+        static JObject Call(string handler, string service, JObject data, int checkLogin = 1, string token = "", string ver = "1.0", int publicid = 9001, JToken sign = null)
+        {
+            JObject body = new JObject { ["ver"] = ver, ["publicid"] = publicid, ["checkLogin"] = checkLogin, ["token"] = token, ["timestamp"] = 1796900000, ["data"] = data, ["sign"] = sign ?? Sign(data) };
             return Site.Post("/mywechat/app/" + handler + ".ashx?service=" + service, body.ToString(Formatting.None)).Json;
         }
 
@@ -50,7 +56,7 @@ namespace WeChat.Tests
 
             Assert.Equal(0, (int)reply["apiStatus"]);
             Assert.Equal(3, (int)reply["data"]["token"]);
-            Assert.Equal("9001@@" + Member + "@@oUNION_member_0001", (string)reply["data"]["userToken"]);
+            Assert.Matches("^9001@@" + Member + "@@oUNION_member_0001@@[0-9A-F]{64}$", (string)reply["data"]["userToken"]);
             Assert.True((int)reply["timestamp"] > 0);
         }
 
@@ -94,7 +100,7 @@ namespace WeChat.Tests
         {
             JObject member = User("WeChatMiniApp.getUserPhoneCheckVip", Encrypted("JSCODE_0002", Phone));
             Assert.Equal(3, (int)member["data"]["isvip"]);
-            Assert.Equal("9001@@oFAN1_member_0001@@oUNION_member_0001", (string)member["data"]["userToken"]);
+            Assert.Matches("^9001@@oFAN1_member_0001@@oUNION_member_0001@@[0-9A-F]{64}$", (string)member["data"]["userToken"]);
 
             JObject other = User("WeChatMiniApp.getUserPhoneCheckVip", Encrypted("JSCODE_0002", new { phoneNumber = "13900000002", purePhoneNumber = "13900000002", countryCode = "86" }));
             Assert.Equal(1, (int)other["data"]["isvip"]);
@@ -148,6 +154,21 @@ namespace WeChat.Tests
             Assert.Equal("接口参数缺失:token", (string)noToken["info"]);
             Assert.Equal(3, (int)noToken["isVip"]);
             Assert.Equal("接口参数无效:token", (string)Call("WeChatMiniAppInterface", "WeChat.getVipInfo", new JObject(), 0, "not-a-token")["info"]);
+            //未签名的Token、其他公众号的Token
+            Assert.Equal("接口参数无效:token", (string)Call("WeChatMiniAppInterface", "WeChat.getVipInfo", new JObject(), 0, "9001@@" + Member + "@@oUNION_member_0001")["info"]);
+            Assert.Equal("接口参数无效:token", (string)Call("WeChatMiniAppInterface", "WeChat.getVipInfo", new JObject(), 0, Token(), publicid: 9002)["info"]);
+        }
+
+        [Fact]
+        public void Interface_WrongOrMissingSignAndSqlWordsAreNotPassedOn()
+        {
+            string token = Token();
+            int mark = Site.Received().Count;
+            JObject page = new JObject { ["page"] = 1 };
+            Assert.Equal("非法请求:签名错误", (string)Call("WeChatMiniAppInterface", "WeChat.getVipInfo", page, 0, token, sign: "0123456789ABCDEF0123456789ABCDEF")["info"]);
+            Assert.Equal("非法请求:签名错误", (string)Call("WeChatMiniAppInterface", "WeChat.getVipInfo", page, 0, token, sign: JValue.CreateNull())["info"]);
+            Assert.Equal("非法请求:非法参数", (string)Call("WeChatMiniAppInterface", "WeChat.getVipInfo", new JObject { ["name"] = "x;drop table vip" }, 0, token)["info"]);
+            Assert.Empty(Site.ReceivedSince(mark, "/WXHandler.ashx"));
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
+using WeChatProc.WeChatMsg;
 using Xunit;
 
 namespace WeChat.Tests
@@ -93,6 +94,20 @@ namespace WeChat.Tests
             string[] clicks = Site.ReceivedSince(mark, "/WeChatInteractiveHandler.ashx", "WeChat.submitMenuClickRecord")
                 .Select(r => (string)JObject.Parse((string)r["body"])["sInerCode"]).ToArray();
             Assert.Equal(new[] { "MENU_NEWS", "MENU_VIP" }, clicks);
+        }
+
+        [Fact]
+        public void LoadBalance_ClickRepliesTheCrmsMenuTextAndRecordsTheClick()
+        {
+            Site.UseTestConfig();
+            int mark = Site.Received().Count;
+            string msg = null, reply = null;
+            Site.WithSettings(() => reply = WeChatInterface.ReplyMsg(out msg, Event("CLICK", "201")), "LoadBalanceFlag", "1", "publicid", "1");
+
+            Assert.Contains("本月会员日：全场积分双倍?pid=" + Fan, reply);
+            Assert.Single(Site.ReceivedSince(mark, "/WeChatInteractiveHandler.ashx", "WeChat.getMenuDefine"));
+            JObject click = JObject.Parse((string)Site.ReceivedSince(mark, "/WeChatInteractiveHandler.ashx", "WeChat.submitMenuClickRecord").Single()["body"]);
+            Assert.Equal("MENU_NEWS", (string)click["sInerCode"]);
         }
 
         #region 安全模式(encrypt_type=aes)

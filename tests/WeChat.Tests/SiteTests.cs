@@ -61,6 +61,15 @@ namespace WeChat.Tests
             Assert.Equal("二号店", (string)reply.Json["data"]["result"][1]["storeName"]);
             JObject received = Site.ReceivedSince(mark, "/AppHandler.ashx").Single();
             Assert.Equal("app", (string)received["query"]["from"]);
+
+            //字符串里的引号原样转发，以字符串传入的data还原为对象
+            mark = Site.Received().Count;
+            Reply quoted = Site.Post("/WeChatWeb/Common/AppHandler.ashx", "{\"method\":\"App.getStoreList\",\"data\":{\"keyword\":\"say \\\"hi\\\" {x}\"}}");
+            Assert.Equal("App.getStoreList", (string)quoted.Json["data"]["method"]);
+            Assert.Equal("say \"hi\" {x}", (string)JObject.Parse((string)Site.ReceivedSince(mark, "/AppHandler.ashx").Single()["body"])["data"]["keyword"]);
+            mark = Site.Received().Count;
+            Site.Post("/WeChatWeb/Common/AppHandler.ashx", "{\"method\":\"App.getStoreList\",\"data\":\"{\\\"storeId\\\":2}\"}");
+            Assert.Equal(2, (int)JObject.Parse((string)Site.ReceivedSince(mark, "/AppHandler.ashx").Single()["body"])["data"]["storeId"]);
         }
 
         [Fact]

@@ -57,6 +57,7 @@ namespace WeChatWeb
                 while (packageHeadLength < headLength)
                 {
                     int iReadLen = istream.Read(recvHeadBuffer, packageHeadLength, headLength - packageHeadLength);
+                    if (iReadLen <= 0) return;
                     packageHeadLength += iReadLen;
                 }
 
@@ -85,6 +86,7 @@ namespace WeChatWeb
                 while (packageBodyLength < iBodyLen)
                 {
                     int iReadLen = istream.Read(recvHeadBuffer, packageHeadLength + packageBodyLength, iBodyLen - packageBodyLength);
+                    if (iReadLen <= 0) return;
                     packageBodyLength += iReadLen;
                 }
                 string reqContent = Encoding.Default.GetString(recvHeadBuffer, packageHeadLength, iBodyLen);
@@ -124,7 +126,7 @@ namespace WeChatWeb
 
 
                 StringBuilder sb = new StringBuilder();
-                sb.Append("BFCRMXML").Append(respContent.Length.ToString("d8")).Append(respContent);
+                sb.Append("BFCRMXML").Append(Encoding.Default.GetByteCount(respContent).ToString("d8")).Append(respContent);
 
                 // 将输出内容组合成Http包输出
                 byte[] respBody = Encoding.Default.GetBytes(sb.ToString());

@@ -14,7 +14,7 @@ namespace WeChatWeb
     /// </summary>
     public class WeChatUser : IHttpHandler
     {
-        string des3_key = "DES3_KEY_PLACEHOLDER";
+        string des3_key = System.Configuration.ConfigurationManager.AppSettings["des3Key"];
         public void ProcessRequest(HttpContext context)
         {
 
@@ -30,7 +30,7 @@ namespace WeChatWeb
 
             string PostData = CommonFunction.Get_POST_Str(context);
             //替换
-            PostData = PostData.Replace("\\\"", "\"").Replace("\"{", "{").Replace("}\"", "}");
+            PostData = CommonFunction.JsonStringToObject(PostData);
 
 
 
@@ -307,9 +307,9 @@ namespace WeChatWeb
                     success = true;
                 }
 
-                if (userScopeInfo == null && string.IsNullOrEmpty(userScopeInfo.unionid))
+                if (userScopeInfo == null || string.IsNullOrEmpty(userScopeInfo.openid))
                 {
-                    msg = "微信会员信息获取失败," + userScopeInfo.errmsg;
+                    msg = "微信会员信息获取失败," + userScopeInfo?.errmsg;
                     success = false;
                 }
 

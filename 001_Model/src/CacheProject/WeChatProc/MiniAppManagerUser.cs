@@ -513,7 +513,7 @@ namespace WeChatProc
         }
 
         /// <summary>
-        /// 生成一个用户Token
+        /// 生成一个用户Token，末段为以配置miniAppTokenKey为密钥的HMAC-SHA256签名
         /// </summary>
         /// <param name="publicId">发布系统id</param>
         /// <param name="openId">微信openid</param>
@@ -532,6 +532,10 @@ namespace WeChatProc
             }
 
             strRst = publicId.ToString() + "@@" + openId + "@@" + unionId;
+            using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(ConfigurationManager.AppSettings["miniAppTokenKey"])))
+            {
+                strRst += "@@" + BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(strRst))).Replace("-", "");
+            }
             return strRst;
         }
 
@@ -555,13 +559,19 @@ namespace WeChatProc
             }
             string[] toks = { "@@" };
             string[] ss = token.Split(toks, StringSplitOptions.RemoveEmptyEntries);
-            if (ss == null || ss.Length < 3)
+            if (ss == null || ss.Length < 4)
             {
                 return flag;
             }
             if (!int.TryParse(ss[0], out publicId))
             {
                 publicId = 0;
+            }
+            //签名不符的Token无效
+            if (MakeUserToken(publicId, ss[1], ss[2]) != token)
+            {
+                publicId = 0;
+                return flag;
             }
             openId = ss[1];
             unionId = ss[2];

@@ -12,7 +12,7 @@ namespace WeChatProc
         public int publicid { get; set; }
         //0 校验登录令牌token
         public int checkLogin { get; set; }
-        //登录令牌 publicid@@openid@@unionid
+        //登录令牌 publicid@@openid@@unionid@@签名
         public string token { get; set; }
         //数据
         public object data { get; set; }

@@ -33,9 +33,7 @@ namespace WeChatWeb
                 if (string.IsNullOrEmpty(receiveData))
                 {
                     strReqJson = CommonFunction.Get_POST_Str(context);
-                    strReqJson = strReqJson.Replace("\\\"", "\"")
-                                            .Replace("\"{", "{")
-                                            .Replace("}\"", "}");
+                    strReqJson = CommonFunction.JsonStringToObject(strReqJson);
                 }
                 else
                 {

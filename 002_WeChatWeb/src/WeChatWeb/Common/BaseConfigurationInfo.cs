@@ -27,7 +27,7 @@ namespace WeChatWeb
 
         private string _waittotalsec;
         private string _reqintervalsec;
-        private string des3_key_miniApp = "<DES3_KEY_MINIAPP>";
+        private string des3_key_miniApp;
 
         public string PublicId
         {
@@ -256,6 +256,10 @@ namespace WeChatWeb
         {
             get
             {
+                if (string.IsNullOrEmpty(des3_key_miniApp))
+                {
+                    des3_key_miniApp = ConfigurationManager.AppSettings["des3KeyMiniApp"] == null ? string.Empty : ConfigurationManager.AppSettings["des3KeyMiniApp"].ToString();
+                }
                 return des3_key_miniApp;
             }
         }

@@ -82,7 +82,7 @@ namespace WeChatWeb
                 string qryStr = context.Request.Url.Query;
                 basePath = System.Configuration.ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WXHandler.ashx" + qryStr;
                 sReqData = WeChatProc.CommonFunction.Get_POST_Str(context);
-                sReqData = sReqData.Replace("\\\"", "\"").Replace("\"{", "{").Replace("}\"", "}");
+                sReqData = WeChatProc.CommonFunction.JsonStringToObject(sReqData);
 
                 AppHtml5Interface appHtmlParam = JsonConvert.DeserializeObject<AppHtml5Interface>(sReqData);
                 string innerParam = appHtmlParam.data.ToString();
@@ -90,7 +90,7 @@ namespace WeChatWeb
 
                 string verifystr = "YOUR_SIGN_KEY" + innerParam + appHtmlParam.timestamp.ToString() + appHtmlParam.unionid + "YOUR_SIGN_KEY";
                 string safeVerifyMD5 = WeChatProc.CommonFunction.MD5(verifystr).ToUpper();
-                if (appHtmlParam.sign != null && appHtmlParam.sign != safeVerifyMD5)
+                if (appHtmlParam.sign != safeVerifyMD5)
                 {
                     msg = ":签名错误";
                 }
@@ -106,7 +106,11 @@ namespace WeChatWeb
                         msg = ":非法参数";
                     }
                 }
-                if (context.Request.HttpMethod == "POST")
+                if (msg.Length > 0)
+                {
+                    msg = "非法请求" + msg;
+                }
+                else if (context.Request.HttpMethod == "POST")
                 {
                     string countertype = string.Empty;
                     bool hasCounter = hasPageCounter(qryStr, out countertype);

@@ -33,7 +33,7 @@ namespace WeChatWeb
                 string m_authId = context.Request.QueryString["m_authId"];
                 WeChatProc.CommonFunction.setMAuthId(m_authId);
                 sReqData = WeChatProc.CommonFunction.Get_POST_Str(context);
-                sReqData = sReqData.Replace("\\\"", "\"").Replace("\"{", "{").Replace("}\"", "}");
+                sReqData = WeChatProc.CommonFunction.JsonStringToObject(sReqData);
                 WeChatProc.CommonFunction.InterfaceLog.Error("WeChatMiniAppUser-Request.sReqData=" + sReqData);
                 WeChatProc.MiniAppOuterInterfaceParam outerInterface = JsonConvert.DeserializeObject<WeChatProc.MiniAppOuterInterfaceParam>(sReqData);
                 if (context.Request.HttpMethod == "POST")

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Web;
 using System.Xml;
 using BFLogFactory;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace WeChatProc
@@ -110,6 +111,58 @@ namespace WeChatProc
             {
                 return sr.ReadToEnd();
             }
+        }
+
+        //读JSON时日期、小数保持原样
+        private static readonly JsonSerializerSettings jsonKeepValues = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None, FloatParseHandling = FloatParseHandling.Decimal };
+
+        /// <summary>
+        /// 报文中以字符串传入的JSON对象(如 "data":"{...}")还原为对象，其他值不变；不是JSON时原样返回
+        /// </summary>
+        public static string JsonStringToObject(string json)
+        {
+            JToken token;
+            try
+            {
+                token = JsonConvert.DeserializeObject<JToken>(json, jsonKeepValues);
+            }
+            catch (JsonException)
+            {
+                return json;
+            }
+            return token == null ? json : JsonStringToObject(token).ToString(Newtonsoft.Json.Formatting.None);
+        }
+
+        private static JToken JsonStringToObject(JToken token)
+        {
+            string text = token.Type == JTokenType.String ? ((string)token).Trim() : string.Empty;
+            if (text.StartsWith("{") && text.EndsWith("}"))
+            {
+                try
+                {
+                    token = JsonConvert.DeserializeObject<JToken>(text, jsonKeepValues);
+                }
+                catch (JsonException)
+                {
+                    return token;
+                }
+            }
+            if (token is JObject)
+            {
+                foreach (JProperty property in ((JObject)token).Properties())
+                {
+                    property.Value = JsonStringToObject(property.Value);
+                }
+            }
+            else if (token is JArray)
+            {
+                JArray array = (JArray)token;
+                for (int i = 0; i < array.Count; i++)
+                {
+                    array[i] = JsonStringToObject(array[i]);
+                }
+            }
+            return token;
         }
         #endregion
 

@@ -28,7 +28,7 @@ namespace WeChatProc
                     HttpRuntime.Cache.Remove(sCacheKey);
                 }
                 double time = timeout.HasValue ? timeout.Value : 10;
-                HttpRuntime.Cache.Add(sCacheKey, obj, null, DateTime.Now.AddMinutes(time)
+                HttpRuntime.Cache.Add(sCacheKey, obj, null, time == 0 ? System.Web.Caching.Cache.NoAbsoluteExpiration : DateTime.Now.AddMinutes(time)
                     , System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.High, null);
             }
             catch (Exception ex)

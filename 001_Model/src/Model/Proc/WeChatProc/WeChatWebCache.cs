@@ -26,6 +26,7 @@ namespace WeChatProc
                 Cache_AppHtml5Interface<Param_WeChatGetNavDetail> paramObj = Newtonsoft.Json.JsonConvert.DeserializeObject<Cache_AppHtml5Interface<Param_WeChatGetNavDetail>>(paramJsonStr);
                 string sHomeType = paramObj.data == null? "0": paramObj.data.homeType.ToString();
                 resultJsonStr = GetCache<string>("WeChatGetNavigation", paramObj.publicid.ToString(), sHomeType);
+                isSuccess = resultJsonStr != null;
             }
             catch (Exception ex)
             {

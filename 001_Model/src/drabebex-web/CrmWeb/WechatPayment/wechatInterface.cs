@@ -330,7 +330,26 @@ namespace WeChatProc.WeChatMsg
                             bool result = CommonFunction.SendHttpPostRequest(out sMsg, sUrl, ConfigurationManager.AppSettings["publicid"], out sRetnJson);
                             CrmAppInterface cApi = new CrmAppInterface();
                             cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
-                            postData = Newtonsoft.Json.JsonConvert.DeserializeObject<PostDataMenuLog>(cApi.data.ToString());
+                            if (result == false || cApi.apiStatus > 0)
+                            {
+                                sMsg = "接口错误：" + sMsg + "-----返回数据错误：" + sRetnJson;
+                            }
+                            else
+                            {
+                                //CRM返回的菜单定义中找到点击的菜单项
+                                string sEventKey = GetString(sPostData, "EventKey");
+                                WeChatMenuListCache cMenu = Newtonsoft.Json.JsonConvert.DeserializeObject<WeChatMenuListCache>(Newtonsoft.Json.JsonConvert.SerializeObject(cApi.data));
+                                for (int i = 0; cMenu != null && cMenu.EventKey != null && i < cMenu.EventKey.Count; i++)
+                                {
+                                    if (cMenu.EventKey[i].sAskId.ToString() == sEventKey)
+                                    {
+                                        postData.sName = cMenu.EventKey[i].sName;
+                                        postData.sInerCode = cMenu.EventKey[i].sInerCode;
+                                        sRetuenMsg = cMenu.EventKey[i].sXmlString;
+                                        break;
+                                    }
+                                }
+                            }
                         }
                         if (postData.sInerCode != "")
                         {

@@ -258,6 +258,7 @@ namespace WXCRM.WX_WEB
             {
                 //读出所有数据
                 int iStreamLen_Read = stream.Read(streamArray, iStreamLen, streamLength - iStreamLen);
+                if (iStreamLen_Read <= 0) break;
                 iStreamLen += iStreamLen_Read;
             }
             return System.Text.Encoding.UTF8.GetString(streamArray);

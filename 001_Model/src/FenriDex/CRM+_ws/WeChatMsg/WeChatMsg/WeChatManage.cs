@@ -64,8 +64,16 @@ namespace WeChatProc.WeChatMsg
                 //获取方式
                 ServiceReference1.ServiceSmsSoapClient ser = new ServiceReference1.ServiceSmsSoapClient();
 
-                //发送短信
-                ser.SendSMS_CY(string.Empty, SJHM, "女神节快乐", "YOUR_SMS_ACCOUNT", "YOUR_SMS_PASSWORD");
+                //发送短信：6位验证码，短信服务返回"0"为成功
+                yanzheng = new Random().Next(100000, 1000000).ToString();
+                if (ser.SendSMS_CY(string.Empty, SJHM, "您的验证码是" + yanzheng, "YOUR_SMS_ACCOUNT", "YOUR_SMS_PASSWORD") == "0")
+                {
+                    sendYZm = yanzheng;
+                }
+                else
+                {
+                    msg = "验证码发送失败";
+                }
 
                 return msg.Length == 0 ? true : false;
             }

@@ -99,7 +99,7 @@ namespace WeChatProc
             if (!string.IsNullOrEmpty(outerParam.token))
             {
                 bool b = MiniAppManagerUser.GetUserTokeninfo(outerParam.token, out dbPublicid, out openid, out unionid);
-                if (!b && outerParam.checkLogin == 0)
+                if ((!b || dbPublicid != outerParam.publicid) && outerParam.checkLogin == 0)
                 {
                     rMsg = "接口参数无效:token";
                     result = 2;
@@ -118,7 +118,10 @@ namespace WeChatProc
                 }
                 else
                 {
+                    //其他公众号的Token不带用户
                     serverParam.publicid = outerParam.publicid;
+                    openid = string.Empty;
+                    unionid = string.Empty;
                 }
             }
             else
