@@ -1,7 +1,7 @@
 # 构建并启动：替代服务(127.0.0.1:8091)、fastcgi-mono-server4(127.0.0.1:9090)、nginx(127.0.0.1:8090)
 # 由 start.sh 与 test.sh 引用
 ROOT=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
-SITE=$ROOT/002_WeChatWeb/src
+SITE=$ROOT/WeChatWeb/src
 RUN=$ROOT/run
 PIDS=()
 

@@ -92,7 +92,7 @@ namespace WeChat.Tests
 
         public static string SiteFile(string relative)
         {
-            return Path.Combine(Root, "002_WeChatWeb", "src", relative);
+            return Path.Combine(Root, "WeChatWeb", "src", relative);
         }
 
         public static Reply Get(string url)
