@@ -342,7 +342,7 @@ namespace WeChatProc.WeChatPlat
             }
             //根据type判断模板需要拼的数据字段
             //额度变化
-            if (tempmsgInfo.templateType == 1)
+            if (tempmsgInfo.templateType == (int)SendTemplateMessageType.WeChat_CouponAccount)
             {
                 //判断模板，如果没有则使用默认模板
                 if (string.IsNullOrEmpty(datainfo.template_id))
@@ -379,7 +379,7 @@ namespace WeChatProc.WeChatPlat
                 }
             }
             //卡状态发生改变，状态改变（微信卡激活也属于该推送）
-            else if (tempmsgInfo.templateType == 2)
+            else if (tempmsgInfo.templateType == (int)SendTemplateMessageType.WeChat_HykStatusChange)
             {
                 //判断模板，如果没有则使用默认模板
                 if (string.IsNullOrEmpty(datainfo.template_id))
@@ -402,7 +402,7 @@ namespace WeChatProc.WeChatPlat
                 }
             }
             //卡等级发生改变
-            else if (tempmsgInfo.templateType == 3)
+            else if (tempmsgInfo.templateType == (int)SendTemplateMessageType.WeChat_HykClassChange)
             {
                 //判断模板，如果没有则使用默认模板
                 if (string.IsNullOrEmpty(datainfo.template_id))
@@ -537,7 +537,7 @@ namespace WeChatProc.WeChatPlat
                 });
             }
             //额度变化
-            if (tempmsgInfo.templateType == 1)
+            if (tempmsgInfo.templateType == (int)SendTemplateMessageType.WeChat_CouponAccount)
             {
                 //判断模板，如果没有则使用默认模板
                 if (string.IsNullOrEmpty(datainfo.mp_template_msg.template_id))
@@ -574,7 +574,7 @@ namespace WeChatProc.WeChatPlat
                 }
             }
             //卡状态发生改变
-            else if (tempmsgInfo.templateType == 2)
+            else if (tempmsgInfo.templateType == (int)SendTemplateMessageType.WeChat_HykStatusChange)
             {
                 //判断模板，如果没有则使用默认模板
                 if (string.IsNullOrEmpty(datainfo.mp_template_msg.template_id))
@@ -597,7 +597,7 @@ namespace WeChatProc.WeChatPlat
                 }
             }
             //卡等级发生改变
-            else if (tempmsgInfo.templateType == 3)
+            else if (tempmsgInfo.templateType == (int)SendTemplateMessageType.WeChat_HykClassChange)
             {
                 //判断模板，如果没有则使用默认模板
                 if (string.IsNullOrEmpty(datainfo.mp_template_msg.template_id))
