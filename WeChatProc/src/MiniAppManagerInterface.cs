@@ -153,19 +153,19 @@ namespace WeChatProc
             string[] keyArray = null;
             string[] valueArray = null;
             List<DataParam> Params = new List<DataParam>();
-            List<string> list1 = new List<string>();
-            List<string> list2 = new List<string>();
+            List<string> keyList = new List<string>();
+            List<string> valueList = new List<string>();
             getProperties(obj, Params);
             foreach (DataParam item in Params)
             {
                 if (item.value != null && item.value.Length>0)
                 {
-                    list1.Add(item.key);
-                    list2.Add(item.value);
+                    keyList.Add(item.key);
+                    valueList.Add(item.value);
                 }
             }
-            if (list1.Count > 0) keyArray = list1.ToArray();
-            if (list2.Count > 0) valueArray = list2.ToArray();
+            if (keyList.Count > 0) keyArray = keyList.ToArray();
+            if (valueList.Count > 0) valueArray = valueList.ToArray();
             Array.Sort(keyArray, valueArray);
             StringBuilder sb1 = new StringBuilder();
             for (int i = 0; i < keyArray.Length; i++)

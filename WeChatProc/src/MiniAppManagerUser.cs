@@ -699,7 +699,7 @@ namespace WeChatProc
         public static string CheckOpenIdIsUser(int publicId, string openId, string unionId, out string newUnionId)
         {
             newUnionId = string.Empty;
-            string urlRst;
+            string rMsg;
             string userId = string.Empty;
             bool dataflag = string.IsNullOrEmpty(unionId);
             if (dataflag)
@@ -728,13 +728,13 @@ namespace WeChatProc
                 myParam.data = new { openid = string.IsNullOrEmpty(openId) ? string.Empty : openId, unionid = unionId };
                 myParam.sign = string.Empty;
                 string t_pVal = JsonConvert.SerializeObject(myParam);
-                string rMsg = string.Empty;
-                bool flag = CommonFunction.SendHttpPostRequest(out urlRst, url, t_pVal, out rMsg);
+                string rData = string.Empty;
+                bool flag = CommonFunction.SendHttpPostRequest(out rMsg, url, t_pVal, out rData);
                 if (!flag)
                 {
                     return userId;
                 }
-                CrmAppInterface resultObj = JsonConvert.DeserializeObject<CrmAppInterface>(rMsg);
+                CrmAppInterface resultObj = JsonConvert.DeserializeObject<CrmAppInterface>(rData);
                 if (resultObj != null && resultObj.sysStatus == 0 && resultObj.apiStatus == 0 && resultObj.data != null)
                 {
                     JObject jsonObj = JsonConvert.DeserializeObject<JObject>(resultObj.data.ToString());
@@ -761,7 +761,7 @@ namespace WeChatProc
         /// <returns>关联到的会员ID，为空表示未绑定有会员用户</returns>
         public static string CheckMobileIsUser(int publicId, string openId, string unionId, string phoneNumber, out string newunionId, out string newopenId)
         {
-            string urlRst;
+            string rMsg;
             string userId = string.Empty;
             bool dataflag = string.IsNullOrEmpty(unionId);
             newunionId = string.Empty;
@@ -784,13 +784,13 @@ namespace WeChatProc
                 myParam.data = new { openid = string.IsNullOrEmpty(openId) ? string.Empty : openId, unionid = unionId, phonenumber= phoneNumber };
                 myParam.sign = string.Empty;
                 string t_pVal = JsonConvert.SerializeObject(myParam);
-                string rMsg = string.Empty;
-                bool flag = CommonFunction.SendHttpPostRequest(out urlRst, url, t_pVal, out rMsg);
+                string rData = string.Empty;
+                bool flag = CommonFunction.SendHttpPostRequest(out rMsg, url, t_pVal, out rData);
                 if (!flag)
                 {
                     return userId;
                 }
-                CrmAppInterface resultObj = JsonConvert.DeserializeObject<CrmAppInterface>(rMsg);
+                CrmAppInterface resultObj = JsonConvert.DeserializeObject<CrmAppInterface>(rData);
                 if (resultObj != null && resultObj.sysStatus == 0 && resultObj.apiStatus == 0 && resultObj.data != null)
                 {
                     JObject jsonObj = JsonConvert.DeserializeObject<JObject>(resultObj.data.ToString());
@@ -833,10 +833,10 @@ namespace WeChatProc
 
         public static void WeChatGetappId(string m_authId, int publicid, out Param_WeChatAPPID Param_GetAPPID, out string msg)
         {
-            string rMsg = string.Empty;
+            string rData = string.Empty;
             Param_GetAPPID = null;
             msg = string.Empty;
-            string urlRst = string.Empty;
+            string rMsg = string.Empty;
             try
             {
 
@@ -845,9 +845,9 @@ namespace WeChatProc
                 paramObj.publicId = publicid;
                 string url = ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.WeChatGetappIdParam&m_authId=" + m_authId;
                 string t_pVal = JsonConvert.SerializeObject(paramObj);
-                bool flag = CommonFunction.SendHttpPostRequest(out urlRst, url, t_pVal, out rMsg);
+                bool flag = CommonFunction.SendHttpPostRequest(out rMsg, url, t_pVal, out rData);
                 CrmAppInterface resultObj = new CrmAppInterface();
-                resultObj = JsonConvert.DeserializeObject<CrmAppInterface>(rMsg);
+                resultObj = JsonConvert.DeserializeObject<CrmAppInterface>(rData);
                 string jsonData = JsonConvert.SerializeObject(resultObj.data);
                 if (resultObj.info.Length > 0)
                 {

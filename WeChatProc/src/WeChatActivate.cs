@@ -90,7 +90,7 @@ namespace WeChatProc
 
             try
             {
-                string sAccessToken = "";
+                string sStatus = "";
 
                 string msg_to_wechat_json = JsonConvert.SerializeObject(msgData);
                 msg_to_wechat_json = Regex.Replace(msg_to_wechat_json, ",\"[^\"]+\":null", "");                
@@ -100,7 +100,7 @@ namespace WeChatProc
 
                 string murl = "https://api.weixin.qq.com/card/code/decrypt?access_token=ACCESSTOKEN";
                 string sResponse = "";
-                SendToWeChat.WXRequestString(out sAccessToken, out sResponse, murl, true, msg_to_wechat_json);
+                SendToWeChat.WXRequestString(out sStatus, out sResponse, murl, true, msg_to_wechat_json);
 
                 WriteDataLog("\r\n end" + sResponse + "----------" + DateTime.Now.ToString() + "---------\r\n");
 
@@ -127,7 +127,7 @@ namespace WeChatProc
             try
             {
 
-                string sAccessToken = "";
+                string sStatus = "";
 
                 wxData.card_id = msgData.card_id;
                 wxData.code = msgData.code;
@@ -141,7 +141,7 @@ namespace WeChatProc
 
                 string murl = "https://api.weixin.qq.com/card/membercard/activate?access_token=ACCESSTOKEN";
                 string sResponse = "";
-                SendToWeChat.WXRequestString(out sAccessToken, out sResponse, murl, true, msg_to_wechat_json);
+                SendToWeChat.WXRequestString(out sStatus, out sResponse, murl, true, msg_to_wechat_json);
 
                 WechatBack back = JsonConvert.DeserializeObject<WechatBack>(sResponse);
                 if (back.errmsg != "ok")
@@ -165,7 +165,7 @@ namespace WeChatProc
             try
             {
 
-                string sAccessToken = "";
+                string sStatus = "";
 
                 string msg_to_wechat_json = JsonConvert.SerializeObject(msgData);
                 msg_to_wechat_json = Regex.Replace(msg_to_wechat_json, ",\"[^\"]+\":null", "");
@@ -175,7 +175,7 @@ namespace WeChatProc
 
                 string murl = "https://api.weixin.qq.com/card/membercard/unactivate?access_token=ACCESSTOKEN";
                 string sResponse = "";
-                SendToWeChat.WXRequestString(out sAccessToken, out sResponse, murl, true, msg_to_wechat_json);
+                SendToWeChat.WXRequestString(out sStatus, out sResponse, murl, true, msg_to_wechat_json);
 
                 WriteDataLog("\r\n end" + sResponse + "----------" + DateTime.Now.ToString() + "---------\r\n");
 
@@ -230,7 +230,7 @@ namespace WeChatProc
 
             try
             {
-                string sAccessToken = "";
+                string sStatus = "";
 
                 string msg_to_wechat_json = JsonConvert.SerializeObject(msgData);
                 msg_to_wechat_json = Regex.Replace(msg_to_wechat_json, ",\"[^\"]+\":null", "");
@@ -240,7 +240,7 @@ namespace WeChatProc
 
                 string murl = "https://api.weixin.qq.com/card/membercard/activate/geturl?access_token=ACCESSTOKEN";
                 string sResponse = "";
-                SendToWeChat.WXRequestString(out sAccessToken, out sResponse, murl, true, msg_to_wechat_json);
+                SendToWeChat.WXRequestString(out sStatus, out sResponse, murl, true, msg_to_wechat_json);
 
                 WriteDataLog("\r\n end" + sResponse + "----------" + DateTime.Now.ToString() + "---------\r\n");
 
@@ -268,7 +268,7 @@ namespace WeChatProc
 
             try
             {
-                string sAccessToken = "";
+                string sStatus = "";
 
                 string msg_to_wechat_json = JsonConvert.SerializeObject(msgData);
                 msg_to_wechat_json = Regex.Replace(msg_to_wechat_json, ",\"[^\"]+\":null", "");
@@ -277,7 +277,7 @@ namespace WeChatProc
                 WriteDataLog("\r\n send" + msg_to_wechat_json + "----------" + DateTime.Now.ToString() + "---------\r\n");
 
                 string murl = "https://api.weixin.qq.com/card/membercard/activatetempinfo/get?access_token=ACCESSTOKEN";
-                SendToWeChat.WXRequestString(out sAccessToken, out msg, murl, true, msg_to_wechat_json);
+                SendToWeChat.WXRequestString(out sStatus, out msg, murl, true, msg_to_wechat_json);
 
                 WriteDataLog("\r\n end" + msg + "----------" + DateTime.Now.ToString() + "---------\r\n");
 
@@ -303,7 +303,7 @@ namespace WeChatProc
             userinfo = new Wechatappgetuserinfo();
             try
             {
-                string sAccessToken = "";
+                string sStatus = "";
 
                 string msg_to_wechat_json = JsonConvert.SerializeObject(msgData);
                 msg_to_wechat_json = Regex.Replace(msg_to_wechat_json, ",\"[^\"]+\":null", "");
@@ -313,7 +313,7 @@ namespace WeChatProc
                 
                 string murl = "https://api.weixin.qq.com/sns/jscode2session?appid=" + ConfigurationManager.AppSettings["hykappId"] + "&secret=" + ConfigurationManager.AppSettings["hykappsecret"] + "&js_code=" + msgData.code + "&grant_type=authorization_code";
                 string sResponse = string.Empty;
-                SendToWeChat.WXRequestString(out sAccessToken, out sResponse, murl, true, msg_to_wechat_json);
+                SendToWeChat.WXRequestString(out sStatus, out sResponse, murl, true, msg_to_wechat_json);
 
                 WriteDataLog("\r\n end" + Regex.Replace(sResponse ?? "", "\"session_key\"\\s*:\\s*\"[^\"]*\"", "\"session_key\":\"***\"") + "----------" + DateTime.Now.ToString() + "---------\r\n");
                 userinfo  = JsonConvert.DeserializeObject<Wechatappgetuserinfo>(sResponse);

@@ -44,7 +44,7 @@ namespace WeChatProc.WeChatMsg
                 if (bTestFlag)
                 {
                     string sWhileList = WeChatInterface.readFilestr(m_fileServer + "ListOfWhiteListPersonnel.TXT");
-                    bool bNotInFlag = false;
+                    bool bInListFlag = false;
 
                     WeChatWhileList cWeChatWhileList = new WeChatWhileList();
                     if (sWhileList != "")
@@ -54,13 +54,13 @@ namespace WeChatProc.WeChatMsg
                         {
                             if (cWeChatWhileList.White[i].openid == FromUserName)
                             {
-                                bNotInFlag = true;
+                                bInListFlag = true;
                                 break;
                             }
                         }
                     }
 
-                    if (bNotInFlag == false)
+                    if (bInListFlag == false)
                     {
                         if (MsgType == "text")
                         {

@@ -23,8 +23,8 @@ namespace WeChatProc.WeChatMsg
         public static string GetSign(object obj, int timeStamp)
         {
             //创建对象
-            string[] a = null;
-            string[] b = null;
+            string[] keyArray = null;
+            string[] valueArray = null;
             List<DataParam> Params = new List<DataParam>();
             List<string> listParam = new List<string>();
             List<string> listValue = new List<string>();
@@ -39,15 +39,15 @@ namespace WeChatProc.WeChatMsg
                     listValue.Add(s.value);
                 }
             }
-            if (listParam.Count > 0) a = listParam.ToArray();
-            if (listValue.Count > 0) b = listValue.ToArray();
+            if (listParam.Count > 0) keyArray = listParam.ToArray();
+            if (listValue.Count > 0) valueArray = listValue.ToArray();
 
             //排序
-            Array.Sort(a, b);
+            Array.Sort(keyArray, valueArray);
             StringBuilder sb = new StringBuilder();
-            for (int i = 0; i < a.Length; i++)
+            for (int i = 0; i < keyArray.Length; i++)
             {
-                sb.Append(a[i]).Append("=").Append(b[i]).Append("&");
+                sb.Append(keyArray[i]).Append("=").Append(valueArray[i]).Append("&");
             }
             string signParams = sb.ToString().Substring(0, sb.ToString().Length - 1);
             StringBuilder sbSecond = new StringBuilder();

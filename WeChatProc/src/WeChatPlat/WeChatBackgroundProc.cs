@@ -56,7 +56,7 @@ namespace WeChatProc.WeChatPlat
             CommonFunction.BfLog.Error(createTime.ToString("yyyy-MM-dd"), e??"");
            
         }
-        public bool SendHttpRequest(string url, string date)
+        public bool SendHttpRequest(string url, string data)
         {
             // 创建Web访问对象
             WebRequest myRequest = WebRequest.Create(url);
@@ -64,7 +64,7 @@ namespace WeChatProc.WeChatPlat
             // 提交方式
             myRequest.Method = "POST";
 
-            byte[] buf = System.Text.Encoding.UTF8.GetBytes(date);
+            byte[] buf = System.Text.Encoding.UTF8.GetBytes(data);
             myRequest.ContentType = "application/x-www-form-urlencoded";
             myRequest.ContentLength = buf.Length;
             Stream newStream = myRequest.GetRequestStream();
@@ -181,7 +181,7 @@ namespace WeChatProc.WeChatPlat
         {
             msg = string.Empty;
             string rMsg = string.Empty;
-            WeChatMsg.AppHtml5Interface company = new WeChatMsg.AppHtml5Interface();
+            WeChatMsg.AppHtml5Interface appHtmlParam = new WeChatMsg.AppHtml5Interface();
             string paymsg = string.Empty;
             // 调用web service服务
             string newUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"]   + "WXHandler.ashx?service=WeChat.getBuyCouponOrderRecords";
@@ -189,8 +189,8 @@ namespace WeChatProc.WeChatPlat
             string result = string.Empty;
             testCon test = new testCon();//
             test.code = "refund";
-            WeChatMsg.WeChatPayProc.GetPostMsg(test, "", "tstopenid", out company);//调用测试，换成微信用户的openid
-            msgJson = Newtonsoft.Json.JsonConvert.SerializeObject(company);
+            WeChatMsg.WeChatPayProc.GetPostMsg(test, "", "tstopenid", out appHtmlParam);//调用测试，换成微信用户的openid
+            msgJson = Newtonsoft.Json.JsonConvert.SerializeObject(appHtmlParam);
             bool pay = CommonFunction.SendHttpPostRequest(out paymsg, newUrl, msgJson, out result);
             CrmAppInterface api = new CrmAppInterface();
             api = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(result);
@@ -203,10 +203,10 @@ namespace WeChatProc.WeChatPlat
         {
             msg = string.Empty;
             string publicId = "0";
-            List<SendTemplateMessageInfo> addcardlist = new List<SendTemplateMessageInfo>();
+            List<SendTemplateMessageInfo> messagelist = new List<SendTemplateMessageInfo>();
             try
             {
-                string paydata = string.Empty;
+                string rMsg = string.Empty;
                 if (ConfigurationManager.AppSettings["publicid"] != null)
                 {
                     publicId = ConfigurationManager.AppSettings["publicid"].ToString();
@@ -216,7 +216,7 @@ namespace WeChatProc.WeChatPlat
                 //调用接口
                 string newUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.getSendTemplateMessageList";
                 string result = string.Empty;
-                bool pay = CommonFunction.SendHttpPostRequest(out paydata, newUrl, postdata, out result);
+                bool pay = CommonFunction.SendHttpPostRequest(out rMsg, newUrl, postdata, out result);
                 CrmAppInterface api = new CrmAppInterface();
                 api = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(result);
                 if (api == null || api.data == null)
@@ -226,9 +226,9 @@ namespace WeChatProc.WeChatPlat
                 var obj = Newtonsoft.Json.JsonConvert.SerializeObject(api.data);
                 if (!string.IsNullOrEmpty(obj))
                 {
-                    addcardlist = Newtonsoft.Json.JsonConvert.DeserializeObject<List<SendTemplateMessageInfo>>(obj);
+                    messagelist = Newtonsoft.Json.JsonConvert.DeserializeObject<List<SendTemplateMessageInfo>>(obj);
                 }
-                if (addcardlist == null || addcardlist.Count == 0)
+                if (messagelist == null || messagelist.Count == 0)
                 {
                     msg = "暂无数据";
                     return;
@@ -243,18 +243,18 @@ namespace WeChatProc.WeChatPlat
             bool upok = false;
             try
             {
-                for (int i = 0; i < addcardlist.Count; i++)
+                for (int i = 0; i < messagelist.Count; i++)
                 {
                     //处理发送
                     //调用消息处理类
-                    if (string.IsNullOrEmpty(addcardlist[i].openId))
+                    if (string.IsNullOrEmpty(messagelist[i].openId))
                         continue;
                     string pMsg = string.Empty;
                     msg = string.Empty;
                     if (int.Parse(publicId) < 9000)
                     {
                         //公众号模板消息
-                        string postmsg = MakeWechatTemplatePostJsonStr(addcardlist[i], out msg);
+                        string postmsg = MakeWechatTemplatePostJsonStr(messagelist[i], out msg);
                         if (!string.IsNullOrEmpty(msg) || string.IsNullOrEmpty(postmsg))
                         {
                             continue;
@@ -269,7 +269,7 @@ namespace WeChatProc.WeChatPlat
                     else
                     {
                         //小程序统一服务消息
-                        string postmsg = MakeWechatUniformPostJsonStr(addcardlist[i], out msg);
+                        string postmsg = MakeWechatUniformPostJsonStr(messagelist[i], out msg);
                         if (!string.IsNullOrEmpty(msg) || string.IsNullOrEmpty(postmsg))
                         {
                             continue;
@@ -283,7 +283,7 @@ namespace WeChatProc.WeChatPlat
                     }
                     remsg model = Newtonsoft.Json.JsonConvert.DeserializeObject<remsg>(msg);
                     UpdateSendTemplateMessageParam updateparam = new UpdateSendTemplateMessageParam();
-                    updateparam.billId = addcardlist[i].billId;
+                    updateparam.billId = messagelist[i].billId;
                     if (model.errcode == 0)
                     {
                         updateparam.status = 1;
@@ -689,15 +689,15 @@ namespace WeChatProc.WeChatPlat
         {
             msg = string.Empty;
             bool isok = false;
-            string paydata = string.Empty;
+            string rMsg = string.Empty;
             //调用接口
             string newUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.updateSendTemplateMessage";
             string result = string.Empty;
             string postmsg = Newtonsoft.Json.JsonConvert.SerializeObject(paramInfo);
-            bool pay = CommonFunction.SendHttpPostRequest(out paydata, newUrl, postmsg, out result);
-            if (!string.IsNullOrEmpty(paydata))
+            bool pay = CommonFunction.SendHttpPostRequest(out rMsg, newUrl, postmsg, out result);
+            if (!string.IsNullOrEmpty(rMsg))
             {
-                msg = paydata;
+                msg = rMsg;
                 return isok;
             }
             CrmAppInterface api = new CrmAppInterface();
@@ -748,14 +748,14 @@ namespace WeChatProc.WeChatPlat
         {
             msg = string.Empty;
             string rMsg = string.Empty;
-            WeChatMsg.AppHtml5Interface company = new WeChatMsg.AppHtml5Interface();
+            WeChatMsg.AppHtml5Interface appHtmlParam = new WeChatMsg.AppHtml5Interface();
             string paymsg = string.Empty;
             // 调用web service服务
             string newUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"]
                    + "WXHandler.ashx?service=WeChat.AutoTask";
             string msgJson = string.Empty;
             string result = string.Empty;
-            msgJson = Newtonsoft.Json.JsonConvert.SerializeObject(company);
+            msgJson = Newtonsoft.Json.JsonConvert.SerializeObject(appHtmlParam);
             CommonFunction.BfLog.Error("微信查询crm数据补偿订单--submitWeChatAutoTask", msgJson);
 
             bool pay = CommonFunction.SendHttpPostRequest(out paymsg, newUrl, msgJson, out result);
