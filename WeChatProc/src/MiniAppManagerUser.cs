@@ -25,8 +25,7 @@ namespace WeChatProc
             {
                 string authId = CommonFunction.getMAuthid();
                 int publicId = OuterInterface.publicid;
-                Param_WeChatAPPID Param_GetAPPID = new Param_WeChatAPPID();
-                Param_GetAPPID = WeChatGetappIdParam(authId, publicId, out msg);
+                Param_WeChatAPPID Param_GetAPPID = WeChatGetappIdParam(authId, publicId, out msg);
                 string appId = Param_GetAPPID.appId;
                 string appSecret = Param_GetAPPID.appsecret;
                 string token = string.Empty, openid = string.Empty, unionid = string.Empty, nickName = string.Empty, gender = string.Empty, avatarUrl = string.Empty;
@@ -63,8 +62,7 @@ namespace WeChatProc
             try
             {
                 int publicId = OuterInterface.publicid;
-                Param_WeChatAPPID Param_GetAPPID = new Param_WeChatAPPID();
-                Param_GetAPPID = WeChatGetappIdParam(OuterInterface.m_authId, publicId, out msg);
+                Param_WeChatAPPID Param_GetAPPID = WeChatGetappIdParam(OuterInterface.m_authId, publicId, out msg);
                 string appId = Param_GetAPPID.appId;
                 string appSecret = Param_GetAPPID.appsecret;
                 string openid = string.Empty, unionid = string.Empty, phoneNumber = string.Empty, purePhoneNumber = string.Empty, countryCode = string.Empty;
@@ -107,8 +105,7 @@ namespace WeChatProc
             try
             {
                 int publicId = OuterInterface.publicid;
-                Param_WeChatAPPID Param_GetAPPID = new Param_WeChatAPPID();
-                Param_GetAPPID = WeChatGetappIdParam(OuterInterface.m_authId, publicId, out msg);
+                Param_WeChatAPPID Param_GetAPPID = WeChatGetappIdParam(OuterInterface.m_authId, publicId, out msg);
                 string appId = Param_GetAPPID.appId;
                 string appSecret = Param_GetAPPID.appsecret;
                 string openid = string.Empty, unionid = string.Empty, phoneNumber = string.Empty, purePhoneNumber = string.Empty, countryCode = string.Empty, userToken = string.Empty;
@@ -154,8 +151,7 @@ namespace WeChatProc
             try
             {
                 int publicId = OuterInterface.publicid;
-                Param_WeChatAPPID Param_GetAPPID = new Param_WeChatAPPID();
-                Param_GetAPPID = WeChatGetappIdParam(OuterInterface.m_authId, publicId, out msg);
+                Param_WeChatAPPID Param_GetAPPID = WeChatGetappIdParam(OuterInterface.m_authId, publicId, out msg);
                 string appId = Param_GetAPPID.appId;
                 string appSecret = Param_GetAPPID.appsecret;
                 string openid = string.Empty, unionid = string.Empty, toUserName = string.Empty, fromUserName = string.Empty,createTime=string.Empty;
@@ -299,8 +295,7 @@ namespace WeChatProc
             countryCode = string.Empty;
             bool flag = true;
             WeiXinXcxSessionInfo sessionInfo = null;
-            bool flag2 = GetWeiXinXcxSessionInfo(appId, appSecret, paramInfo.code, out sessionInfo, out rMsg);
-            if (!flag2)
+            if (!GetWeiXinXcxSessionInfo(appId, appSecret, paramInfo.code, out sessionInfo, out rMsg))
             {
                 CommonFunction.BfLog.Error("MiniAppGetUserPhone-获取微信小程序登录会话信息_GetWeiXin_XCXSession", rMsg);
                 rMsg = "小程序登录凭证校验失败3";
@@ -364,8 +359,7 @@ namespace WeChatProc
             isvip = 1;
             bool flag = true;
             WeiXinXcxSessionInfo sessionInfo = null;
-            bool flag3 = GetWeiXinXcxSessionInfo(appId, appSecret, paramInfo.code, out sessionInfo, out rMsg);
-            if (!flag3)
+            if (!GetWeiXinXcxSessionInfo(appId, appSecret, paramInfo.code, out sessionInfo, out rMsg))
             {
                 CommonFunction.BfLog.Error("MiniAppGetUserPhone-示例客户获取微信小程序登录会话信息_GetWeiXin_XCXSession", rMsg);
                 rMsg = "小程序登录凭证校验失败4";
@@ -453,8 +447,7 @@ namespace WeChatProc
             step = null;
             bool flag = true;
             WeiXinXcxSessionInfo sessionInfo = null;
-            bool flag3 = GetWeiXinXcxSessionInfo(appId, appSecret, paramInfo.code, out sessionInfo, out rMsg);
-            if (!flag3)
+            if (!GetWeiXinXcxSessionInfo(appId, appSecret, paramInfo.code, out sessionInfo, out rMsg))
             {
                 CommonFunction.BfLog.Error("GetWeiXinUserRunData-获取微信小程序登录会话信息_GetWeiXin_XCXSession", rMsg);
                 rMsg = "小程序登录凭证校验失败5";
@@ -478,7 +471,7 @@ namespace WeChatProc
                 if (!string.IsNullOrEmpty(aesInfo))
                 {
                     flag = true;
-                    MiniAppGetUserRunDataResult myencryptedDataInfo = new MiniAppGetUserRunDataResult();
+                    MiniAppGetUserRunDataResult myencryptedDataInfo;
                     step = new List<stepInfoList>();
                     myencryptedDataInfo = JsonConvert.DeserializeObject<MiniAppGetUserRunDataResult>(aesInfo);
 
@@ -846,8 +839,7 @@ namespace WeChatProc
                 string url = ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.WeChatGetappIdParam&m_authId=" + m_authId;
                 string t_pVal = JsonConvert.SerializeObject(paramObj);
                 bool flag = CommonFunction.SendHttpPostRequest(out rMsg, url, t_pVal, out rData);
-                CrmAppInterface resultObj = new CrmAppInterface();
-                resultObj = JsonConvert.DeserializeObject<CrmAppInterface>(rData);
+                CrmAppInterface resultObj = JsonConvert.DeserializeObject<CrmAppInterface>(rData);
                 string jsonData = JsonConvert.SerializeObject(resultObj.data);
                 if (resultObj.info.Length > 0)
                 {

@@ -110,8 +110,7 @@ namespace WeChatProc
                             string getuserjson = string.Empty;
                             url = "https://api.weixin.qq.com/sns/userinfo?access_token=" + jresult.access_token + "&openid=" + jresult.openid + "&lang=zh_CN";
                             b = CommonFunction.SendHttpGetRequest(out sResult, url, out getuserjson);
-                            getUserInfo userjresult = new getUserInfo();
-                            userjresult = JsonConvert.DeserializeObject<getUserInfo>(getuserjson);
+                            getUserInfo userjresult = JsonConvert.DeserializeObject<getUserInfo>(getuserjson);
                             if (userjresult != null && !string.IsNullOrEmpty(userjresult.unionid)) jresult.unionid = userjresult.unionid;
                             page.Session["user"] = JsonConvert.SerializeObject(jresult);
                         }
@@ -225,8 +224,7 @@ namespace WeChatProc
                             string AccessTokenUserResult = string.Empty;
                             url = "https://api.weixin.qq.com/sns/userinfo?access_token=" + resultInfo.access_token + "&openid=" + resultInfo.openid + "&lang=zh_CN";
                             b = CommonFunction.SendHttpGetRequest(out msg, url, out AccessTokenUserResult);
-                            getUserInfo userjresult = new getUserInfo();
-                            userjresult = JsonConvert.DeserializeObject<getUserInfo>(AccessTokenUserResult);
+                            getUserInfo userjresult = JsonConvert.DeserializeObject<getUserInfo>(AccessTokenUserResult);
 
                             result = true;
                             if (userjresult != null && !string.IsNullOrEmpty(userjresult.unionid))

@@ -173,8 +173,7 @@ namespace WeChatProc
                     string postdata = JsonConvert.SerializeObject(msgData);
                     bool b = CommonFunction.SendHttpPostRequest(out postStr, userUrl, postdata, out outstr);
 
-                    CrmAppInterface s = new CrmAppInterface();
-                    s = JsonConvert.DeserializeObject<CrmAppInterface>(outstr);
+                    CrmAppInterface s = JsonConvert.DeserializeObject<CrmAppInterface>(outstr);
                     string userdata = JsonConvert.SerializeObject(s.data);
                     msgData = JsonConvert.DeserializeObject<SendWeChatSendMassageData>(userdata);
                 }
@@ -197,14 +196,12 @@ namespace WeChatProc
                     string userUrl = System.Configuration.ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.getSendMessageUrl";
                     string outstr = string.Empty;
                     bool b = CommonFunction.SendHttpPostRequest(out postStr, userUrl, System.Configuration.ConfigurationManager.AppSettings["publicid"], out outstr);
-                    CrmBaseClass.CrmAppInterface s = new CrmBaseClass.CrmAppInterface();
-                    s = JsonConvert.DeserializeObject<CrmBaseClass.CrmAppInterface>(outstr);
+                    CrmBaseClass.CrmAppInterface s = JsonConvert.DeserializeObject<CrmBaseClass.CrmAppInterface>(outstr);
                     postAuthIDStr = outstr;
                     WriteDataLog("\r\n" + " 消费推送" + (s.data == null ? "" : s.data.ToString()) + "----------" + System.DateTime.Now.ToString() + "---------\r\n");
                     if (b)
                     {
-                        CrmBaseClass.WeChatSendMessageList _userurl = new CrmBaseClass.WeChatSendMessageList();
-                        _userurl = JsonConvert.DeserializeObject<CrmBaseClass.WeChatSendMessageList>(JsonConvert.SerializeObject(s.data));
+                        CrmBaseClass.WeChatSendMessageList _userurl = JsonConvert.DeserializeObject<CrmBaseClass.WeChatSendMessageList>(JsonConvert.SerializeObject(s.data));
                         if (_userurl.url == "")
                         {
                             data.url = System.Configuration.ConfigurationManager.AppSettings["WachatSendMassageURL"] + "/WeChatVip/MemberCloudTicket.aspx?billId=" + msgData.ServerBillId;//当用户点击卡片后，跳转的URL地址
@@ -305,8 +302,7 @@ namespace WeChatProc
                     string postdata = JsonConvert.SerializeObject(msgData);
                     bool b = CommonFunction.SendHttpPostRequest(out postStr, userUrl, postdata, out outstr);
 
-                    CrmAppInterface s = new CrmAppInterface();
-                    s = JsonConvert.DeserializeObject<CrmAppInterface>(outstr);
+                    CrmAppInterface s = JsonConvert.DeserializeObject<CrmAppInterface>(outstr);
                     string userdata = JsonConvert.SerializeObject(s.data);
                     msgData = JsonConvert.DeserializeObject<SendWeChatSendMassageData_CentUsed>(userdata);
                 }
@@ -361,8 +357,7 @@ namespace WeChatProc
 
                     if (newdata.remark == null) newdata.remark = new SendSellMessageDetail();
                     SendSellMessageDetail remark = new SendSellMessageDetail();
-                    string cardno1 = msgData.CardCode.Substring(msgData.CardCode.Length - 4, 4);
-                    remark.value = "截止" + msgData.TimeShopping + "，您的尾号" + cardno1 + "的卡可用积分为" + msgData.ValidCent + "积分";
+                    remark.value = "截止" + msgData.TimeShopping + "，您的尾号" + cardno + "的卡可用积分为" + msgData.ValidCent + "积分";
                     newdata.remark = remark;
                     data.data = newdata;
 
@@ -439,8 +434,7 @@ namespace WeChatProc
                 string postdata = JsonConvert.SerializeObject(msgData);
                 bool b = CommonFunction.SendHttpPostRequest(out postStr, userUrl, postdata, out outstr);
 
-                CrmAppInterface s = new CrmAppInterface();
-                s = JsonConvert.DeserializeObject<CrmAppInterface>(outstr);
+                CrmAppInterface s = JsonConvert.DeserializeObject<CrmAppInterface>(outstr);
                 string userdata = JsonConvert.SerializeObject(s.data);
                 newdata = JsonConvert.DeserializeObject<SendSellMessageCRMItem>(userdata);
             }

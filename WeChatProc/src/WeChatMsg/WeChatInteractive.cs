@@ -68,8 +68,7 @@ namespace WeChatProc.WeChatMsg
                 string postOut = string.Empty;
 
                 bool RetOut = CommonFunction.SendHttpPostRequest(out sMsg, LanInterface, System.Configuration.ConfigurationManager.AppSettings["publicid"], out postOut);
-                CrmBaseClass.CrmAppInterface CAI = new CrmBaseClass.CrmAppInterface();
-                CAI = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmBaseClass.CrmAppInterface>(postOut);
+                CrmBaseClass.CrmAppInterface CAI = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmBaseClass.CrmAppInterface>(postOut);
                 CommonFunction.MsgLog.Info("WeChatSetLocationCache-SetMenu-start", new object[] { postOut });
                 if (RetOut && CAI.apiStatus == 0)
                     WriteWXDataToServer("/WeChatData/", "ListOfMenuListCache.TXT", Newtonsoft.Json.JsonConvert.SerializeObject(CAI.data));

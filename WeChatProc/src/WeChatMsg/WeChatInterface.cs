@@ -152,8 +152,7 @@ namespace WeChatProc.WeChatMsg
                                             string sUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.submitKeyWord";
                                             string sRetnJson = string.Empty;
                                             bool result = CommonFunction.SendHttpPostRequest(out sMessag, sUrl, sJson, out sRetnJson);
-                                            CrmAppInterface cApi = new CrmAppInterface();
-                                            cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
+                                            CrmAppInterface cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
 
                                             if (result == false || cApi.apiStatus > 0)
                                             {
@@ -188,8 +187,7 @@ namespace WeChatProc.WeChatMsg
                                 string sUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.submitKeyWordLoadBalance";
                                 string sRetnJson = string.Empty;
                                 bool result = CommonFunction.SendHttpPostRequest(out sMessag, sUrl, sJson, out sRetnJson);
-                                CrmAppInterface cApi = new CrmAppInterface();
-                                cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
+                                CrmAppInterface cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
                                 if (result == false || cApi.apiStatus > 0)
                                 {
                                     sMsg = "接口错误：" + sMessag + "-----返回数据错误：" + sRetnJson;
@@ -231,8 +229,7 @@ namespace WeChatProc.WeChatMsg
                                 string sUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.submitFollow";
                                 string sRetnJson = string.Empty;
                                 bool result = CommonFunction.SendHttpPostRequest(out sMessag, sUrl, sJsonSub, out sRetnJson);
-                                CrmAppInterface cApi = new CrmAppInterface();
-                                cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
+                                CrmAppInterface cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
                                 if (result == false || cApi.apiStatus > 0)
                                 {
                                     sMsg = "接口错误：" + sMessag + "-----返回数据错误：" + sRetnJson;
@@ -258,8 +255,7 @@ namespace WeChatProc.WeChatMsg
                                 string sUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.submitSubscribeLoadBalance";
                                 string sRetnJson = string.Empty;
                                 bool result = CommonFunction.SendHttpPostRequest(out sMessag, sUrl, sJsonSub, out sRetnJson);
-                                CrmAppInterface cApi = new CrmAppInterface();
-                                cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
+                                CrmAppInterface cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
                                 if (result == false || cApi.apiStatus > 0)
                                 {
                                     sMsg = "接口错误：" + sMessag + "-----返回数据错误：" + sRetnJson;
@@ -289,8 +285,7 @@ namespace WeChatProc.WeChatMsg
                             string sUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.submitCancelFollow";
                             string sRetnJson = string.Empty;
                             bool result = CommonFunction.SendHttpPostRequest(out sMessag, sUrl, sJsonSub, out sRetnJson);
-                            CrmAppInterface cApi = new CrmAppInterface();
-                            cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
+                            CrmAppInterface cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
                             if (result == false || cApi.apiStatus > 0)
                             {
                                 sMsg = "接口错误：" + sMessag + "-----返回数据错误：" + sRetnJson;
@@ -305,8 +300,7 @@ namespace WeChatProc.WeChatMsg
                         if (!bLoadBalance)
                         {
                             string sEventKey = GetString(sPostData, "EventKey");//菜单对应的EventKey
-                            WeChatMenuListCache cMenu = new WeChatMenuListCache();
-                            cMenu = Newtonsoft.Json.JsonConvert.DeserializeObject<WeChatMenuListCache>(WeChatInterface.readFilestr(m_fileServer + "ListOfMenuListCache.TXT"));
+                            WeChatMenuListCache cMenu = Newtonsoft.Json.JsonConvert.DeserializeObject<WeChatMenuListCache>(WeChatInterface.readFilestr(m_fileServer + "ListOfMenuListCache.TXT"));
                             if (cMenu != null)
                             {
                                 //遍历每个菜单项寻找到点击的菜单项，组织数据。返回菜单对应的文本信息
@@ -328,8 +322,7 @@ namespace WeChatProc.WeChatMsg
                             string sUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.getMenuDefine";
                             string sRetnJson = string.Empty;
                             bool result = CommonFunction.SendHttpPostRequest(out sMsg, sUrl, ConfigurationManager.AppSettings["publicid"], out sRetnJson);
-                            CrmAppInterface cApi = new CrmAppInterface();
-                            cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
+                            CrmAppInterface cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
                             if (result == false || cApi.apiStatus > 0)
                             {
                                 sMsg = "接口错误：" + sMsg + "-----返回数据错误：" + sRetnJson;
@@ -363,8 +356,7 @@ namespace WeChatProc.WeChatMsg
                                 string sUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.submitMenuClickRecord";
                                 string sRetnJson = string.Empty;
                                 bool result = CommonFunction.SendHttpPostRequest(out sMessag, sUrl, sJsonSub, out sRetnJson);
-                                CrmAppInterface cApi = new CrmAppInterface();
-                                cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
+                                CrmAppInterface cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
                                 if (result == false || cApi.apiStatus > 0)
                                 {
                                     sMsg = "接口错误：" + sMessag + "-----返回数据错误：" + sRetnJson;
@@ -382,8 +374,7 @@ namespace WeChatProc.WeChatMsg
                     {
                         string sEventKey = GetString(sPostData, "EventKey");
                         PostDataMenuLog postData = new PostDataMenuLog();
-                        WeChatMenuListCache cMenu = new WeChatMenuListCache();
-                        cMenu = Newtonsoft.Json.JsonConvert.DeserializeObject<WeChatMenuListCache>(WeChatInterface.readFilestr(m_fileServer + "ListOfMenuListCache.TXT"));
+                        WeChatMenuListCache cMenu = Newtonsoft.Json.JsonConvert.DeserializeObject<WeChatMenuListCache>(WeChatInterface.readFilestr(m_fileServer + "ListOfMenuListCache.TXT"));
                         if (cMenu != null)
                         {
                             //遍历菜单项，对应跳转到指定链接
@@ -409,8 +400,7 @@ namespace WeChatProc.WeChatMsg
                                     string sUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.submitMenuClickRecord";
                                     string sRetnJson = string.Empty;
                                     bool result = CommonFunction.SendHttpPostRequest(out sMessag, sUrl, sJsonSub, out sRetnJson);
-                                    CrmAppInterface cApi = new CrmAppInterface();
-                                    cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
+                                    CrmAppInterface cApi = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(sRetnJson);
                                     if (result == false || cApi.apiStatus > 0)
                                     {
                                         sMsg = "接口错误：" + sMessag + "-----返回数据错误：" + sRetnJson;

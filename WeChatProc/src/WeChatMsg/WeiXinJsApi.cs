@@ -88,7 +88,7 @@ namespace WeChatProc.WeChatMsg
             share = new WeiXinJSSDKConfig();
 
             //获取APPID
-            Param_WeChatAPPID pwa = new Param_WeChatAPPID();
+            Param_WeChatAPPID pwa;
             string locauthid = CommonFunction.getMAuthid();
             int localpublicid = CommonFunction.getasyncLocalPublicId();
             pwa = MiniAppManagerUser.WeChatGetappIdParam(locauthid, localpublicid, out ErrorMsg);

@@ -180,20 +180,18 @@ namespace WeChatProc.WeChatPlat
         private void submitWeChatPayOrderRecords(out string msg)
         {
             msg = string.Empty;
-            string rMsg = string.Empty;
             WeChatMsg.AppHtml5Interface appHtmlParam = new WeChatMsg.AppHtml5Interface();
             string paymsg = string.Empty;
             // 调用web service服务
             string newUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"]   + "WXHandler.ashx?service=WeChat.getBuyCouponOrderRecords";
             string msgJson = string.Empty;
             string result = string.Empty;
-            testCon test = new testCon();//
+            testCon test = new testCon();
             test.code = "refund";
             WeChatMsg.WeChatPayProc.GetPostMsg(test, "", "tstopenid", out appHtmlParam);//调用测试，换成微信用户的openid
             msgJson = Newtonsoft.Json.JsonConvert.SerializeObject(appHtmlParam);
-            bool pay = CommonFunction.SendHttpPostRequest(out paymsg, newUrl, msgJson, out result);
-            CrmAppInterface api = new CrmAppInterface();
-            api = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(result);
+            CommonFunction.SendHttpPostRequest(out paymsg, newUrl, msgJson, out result);
+            CrmAppInterface api = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(result);
             if (api.apiStatus != 0)                
                 msg = api.info;
             if (paymsg.Length > 0)//如果处理失败，加异常日志                
@@ -216,9 +214,8 @@ namespace WeChatProc.WeChatPlat
                 //调用接口
                 string newUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.getSendTemplateMessageList";
                 string result = string.Empty;
-                bool pay = CommonFunction.SendHttpPostRequest(out rMsg, newUrl, postdata, out result);
-                CrmAppInterface api = new CrmAppInterface();
-                api = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(result);
+                CommonFunction.SendHttpPostRequest(out rMsg, newUrl, postdata, out result);
+                CrmAppInterface api = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(result);
                 if (api == null || api.data == null)
                 {
                     return;
@@ -240,7 +237,6 @@ namespace WeChatProc.WeChatPlat
                 return;
             }
             //循环发送推送
-            bool upok = false;
             try
             {
                 for (int i = 0; i < messagelist.Count; i++)
@@ -296,7 +292,7 @@ namespace WeChatProc.WeChatPlat
                     {
                         updateparam.status = 3;
                     }
-                    upok = UpadteSendTempLateMessage(updateparam, out msg);
+                    UpadteSendTempLateMessage(updateparam, out msg);
                     msg = string.Empty;
                 }
             }
@@ -694,15 +690,13 @@ namespace WeChatProc.WeChatPlat
             string newUrl = ConfigurationManager.AppSettings["lanInterfaceUrl"] + "WeChatInteractiveHandler.ashx?service=WeChat.updateSendTemplateMessage";
             string result = string.Empty;
             string postmsg = Newtonsoft.Json.JsonConvert.SerializeObject(paramInfo);
-            bool pay = CommonFunction.SendHttpPostRequest(out rMsg, newUrl, postmsg, out result);
+            CommonFunction.SendHttpPostRequest(out rMsg, newUrl, postmsg, out result);
             if (!string.IsNullOrEmpty(rMsg))
             {
                 msg = rMsg;
                 return isok;
             }
-            CrmAppInterface api = new CrmAppInterface();
-            api = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(result);
-            var obj = Newtonsoft.Json.JsonConvert.SerializeObject(api.data);            
+            CrmAppInterface api = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(result);
             if (api.apiStatus != 0)
             {
                 msg = api.info;//返回接口的错误信息
@@ -747,7 +741,6 @@ namespace WeChatProc.WeChatPlat
         private void submitWeChatAutoTask(out string msg)
         {
             msg = string.Empty;
-            string rMsg = string.Empty;
             WeChatMsg.AppHtml5Interface appHtmlParam = new WeChatMsg.AppHtml5Interface();
             string paymsg = string.Empty;
             // 调用web service服务
@@ -758,9 +751,8 @@ namespace WeChatProc.WeChatPlat
             msgJson = Newtonsoft.Json.JsonConvert.SerializeObject(appHtmlParam);
             CommonFunction.BfLog.Error("微信查询crm数据补偿订单--submitWeChatAutoTask", msgJson);
 
-            bool pay = CommonFunction.SendHttpPostRequest(out paymsg, newUrl, msgJson, out result);
-            CrmAppInterface api = new CrmAppInterface();
-            api = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(result);
+            CommonFunction.SendHttpPostRequest(out paymsg, newUrl, msgJson, out result);
+            CrmAppInterface api = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(result);
             if (api.apiStatus != 0)
                 msg = api.info;
             if (paymsg.Length > 0)//如果处理失败，加异常日志             

@@ -84,8 +84,7 @@ public class BasePage : System.Web.UI.Page
                 bool blv = false;
                 if (src.Length > 0)
                 {
-                    WeChatWhileList whilelists = new WeChatWhileList();
-                    whilelists = Newtonsoft.Json.JsonConvert.DeserializeObject<WeChatWhileList>(src);
+                    WeChatWhileList whilelists = Newtonsoft.Json.JsonConvert.DeserializeObject<WeChatWhileList>(src);
                     for (int i = 0; i <= whilelists.White.Count - 1; i++)
                     {
                         if (whilelists.White[i].openid == zReturnOpenId.openid)

@@ -65,7 +65,7 @@ namespace WXCRM.WX_WEB
 
                 string openid = string.Empty;
                 if (context.Request["user"] != null && context.Request["user"] != "")
-                    openid = ((string)context.Request["user"]);
+                    openid = context.Request["user"];
 
                 //限制请求次数
                 int AccessMaxValue = 0;
