@@ -85,6 +85,11 @@ namespace WeChatProc
                 
                 return result;
             }
+            if (outerParam.data == null)
+            {
+                rMsg = "接口参数缺失:data";
+                return result;
+            }
             if(outerParam.checkLogin == 0 && string.IsNullOrEmpty(outerParam.token))
             {
                 rMsg = "接口参数缺失:token";
@@ -164,15 +169,15 @@ namespace WeChatProc
                     valueList.Add(item.value);
                 }
             }
-            if (keyList.Count > 0) keyArray = keyList.ToArray();
-            if (valueList.Count > 0) valueArray = valueList.ToArray();
+            keyArray = keyList.ToArray();
+            valueArray = valueList.ToArray();
             Array.Sort(keyArray, valueArray);
             StringBuilder sb1 = new StringBuilder();
             for (int i = 0; i < keyArray.Length; i++)
             {
                 sb1.Append(keyArray[i]).Append("=").Append(valueArray[i]).Append("&");
             }
-            string md5str = sb1.ToString().Substring(0, sb1.ToString().Length - 1);
+            string md5str = sb1.ToString().Substring(0, Math.Max(sb1.Length - 1, 0));
             StringBuilder sb2 = new StringBuilder();
             if(timeStamp > 0)
             {

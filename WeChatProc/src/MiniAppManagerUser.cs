@@ -601,18 +601,22 @@ namespace WeChatProc
             string rMsg = string.Empty;
             try
             {
-                RijndaelManaged rijndaelCipher = new RijndaelManaged();
-                rijndaelCipher.BlockSize = 128;
-                rijndaelCipher.Mode = CipherMode.CBC;
-                rijndaelCipher.Padding = PaddingMode.PKCS7;
+                using (RijndaelManaged rijndaelCipher = new RijndaelManaged())
+                {
+                    rijndaelCipher.BlockSize = 128;
+                    rijndaelCipher.Mode = CipherMode.CBC;
+                    rijndaelCipher.Padding = PaddingMode.PKCS7;
 
-                rijndaelCipher.Key = Convert.FromBase64String(AesKey);
-                rijndaelCipher.IV = Convert.FromBase64String(AesIv);
+                    rijndaelCipher.Key = Convert.FromBase64String(AesKey);
+                    rijndaelCipher.IV = Convert.FromBase64String(AesIv);
 
-                var encryptedBytes = Convert.FromBase64String(encryptedText);
-                ICryptoTransform transform = rijndaelCipher.CreateDecryptor();
-                var plainText = transform.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
-                rMsg = System.Text.Encoding.UTF8.GetString(plainText);
+                    var encryptedBytes = Convert.FromBase64String(encryptedText);
+                    using (ICryptoTransform transform = rijndaelCipher.CreateDecryptor())
+                    {
+                        var plainText = transform.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
+                        rMsg = System.Text.Encoding.UTF8.GetString(plainText);
+                    }
+                }
             }
             catch (Exception ex)
             {
@@ -657,7 +661,7 @@ namespace WeChatProc
                 string session_key = CommonFunction.GetJObjectValue(jsonObj, "session_key");
                 string unionid = CommonFunction.GetJObjectValue(jsonObj, "unionid");
 
-                if (string.IsNullOrEmpty(openid)|| string.IsNullOrEmpty(openid))
+                if (string.IsNullOrEmpty(openid)|| string.IsNullOrEmpty(session_key))
                 {
                     string errcode = CommonFunction.GetJObjectValue(jsonObj, "errcode");
                     string errmsg = CommonFunction.GetJObjectValue(jsonObj, "errmsg");
@@ -815,7 +819,7 @@ namespace WeChatProc
                         ServerCacheProc.AddCache("WeChatGetAPPIDS" + publicId.ToString(), 15, cacheObj, new string[] { "10", "2" });
                     }
                 }
-                Param_GetAPPID = cacheObj;
+                Param_GetAPPID = cacheObj ?? Param_GetAPPID;
             }
             catch (Exception ex)
             {

@@ -147,7 +147,7 @@ namespace WeChatProc
         public string RemoveUrlParam(string url, string param)
         {
             string lowerurl = url.ToLower();
-            string lowerparam = param.ToLower();
+            string lowerparam = param.ToLower() + "=";
             if (lowerurl.IndexOf("&" + lowerparam) > 0)
             {
                 string firststr = url.Substring(0, lowerurl.IndexOf("&" + lowerparam));

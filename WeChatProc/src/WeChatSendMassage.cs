@@ -160,7 +160,9 @@ namespace WeChatProc
         /// <returns></returns>
         public static bool SendMessage_WX(out string respMsg, out string serverMsgID, SendWeChatSendMassageData msgData, bool saveMsg)
         {
-            WriteDataLog("\r\n" + " 消费推送" + msgData + "----------" + System.DateTime.Now.ToString() + "---------\r\n");
+            StringBuilder sbLog = new StringBuilder();
+            msgData.Log(sbLog);
+            WriteDataLog("\r\n" + " 消费推送" + sbLog + "----------" + System.DateTime.Now.ToString() + "---------\r\n");
             respMsg = string.Empty;
             serverMsgID = string.Empty;
             try
@@ -262,13 +264,18 @@ namespace WeChatProc
                     string sent = JsonConvert.SerializeObject(data);
                     // 去掉null数据
                     sent = System.Text.RegularExpressions.Regex.Replace(sent, ",\"[^\"]+\":null", "");
-                    // 替换“\"”
-                    sent = sent.Replace("\\\"", "\"").Replace("\"{", "{").Replace("}\"", "}");
+                    // 以字符串传入的JSON对象还原为对象
+                    sent = CommonFunction.JsonStringToObject(sent);
                     WriteDataLog("\r\n" + " send" + sent + "----------" + System.DateTime.Now.ToString() + "---------\r\n");
                     string url = "https://api.weixin.qq.com/cgi-bin/message/template/send?access_token=ACCESSTOKEN";
                     string respDataStr = "";        // 返回信息
                     SendToWeChat.WXRequestString(out respData, out respDataStr, url, true, sent);
                     WriteDataLog("\r\n" + " end" + respDataStr + "----------" + System.DateTime.Now.ToString() + "---------\r\n");
+                    remsg back = JsonConvert.DeserializeObject<remsg>(respDataStr);
+                    if (back == null || back.errcode != 0)
+                    {
+                        respMsg = "微信平台处理出错(前台) " + (back == null ? respData : back.errmsg);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -366,13 +373,18 @@ namespace WeChatProc
                     string sent = JsonConvert.SerializeObject(data);
                     // 去掉null数据
                     sent = System.Text.RegularExpressions.Regex.Replace(sent, ",\"[^\"]+\":null", "");
-                    // 替换“\"”
-                    sent = sent.Replace("\\\"", "\"").Replace("\"{", "{").Replace("}\"", "}");
+                    // 以字符串传入的JSON对象还原为对象
+                    sent = CommonFunction.JsonStringToObject(sent);
                     WriteDataLog("\r\n" + " send" + sent + "----------" + System.DateTime.Now.ToString() + "---------\r\n");
                     string url = "https://api.weixin.qq.com/cgi-bin/message/template/send?access_token=ACCESSTOKEN";
                     string respDataStr = "";        // 返回信息
                     SendToWeChat.WXRequestString(out respData, out respDataStr, url, true, sent);
                     WriteDataLog("\r\n" + " end" + respDataStr + "----------" + System.DateTime.Now.ToString() + "---------\r\n");
+                    remsg back = JsonConvert.DeserializeObject<remsg>(respDataStr);
+                    if (back == null || back.errcode != 0)
+                    {
+                        respMsg = "微信平台处理出错(前台) " + (back == null ? respData : back.errmsg);
+                    }
                 }
                 catch (Exception e)
                 {
@@ -455,6 +467,11 @@ namespace WeChatProc
                     string respDataStr = "";        // 返回信息
                     SendToWeChat.WXRequestString(out respData, out respDataStr, url, true, newdata.poststr);
                     WriteDataLog("\r\n" + " end" + respDataStr + "----------" + System.DateTime.Now.ToString() + "---------\r\n");
+                    remsg back = JsonConvert.DeserializeObject<remsg>(respDataStr);
+                    if (back == null || back.errcode != 0)
+                    {
+                        respMsg = "微信平台处理出错(前台) " + (back == null ? respData : back.errmsg);
+                    }
                 }
                 catch (Exception e)
                 {

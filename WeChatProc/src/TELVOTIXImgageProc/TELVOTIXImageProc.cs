@@ -167,10 +167,10 @@ namespace WeChatProc.TELVOTIXImgageProc
 				TelvotixApiResult<UploadFileBase64Result> result = apiBaseRequest<List<UploadFileBase64Info>, UploadFileBase64Result>(httpHead, uploadFileInfoList
 					, out rMsg);
 
-				if (result.RetCode != "0")
+				if (result == null || result.RetCode != "0")
 				{
 					flag = false;
-					rMsg = result.RetMsg;
+					rMsg = result == null ? rMsg : result.RetMsg;
 				}
 				else
 				{

@@ -183,7 +183,7 @@ namespace WeChatProc.WeChatMsg
                                     break;
                                 case "news":
                                     sResultSet += " <MsgType><![CDATA[news]]></MsgType>";
-                                    sResultSet += "<ArticleCount>" + wAnswer.keyWord[i].item.Articles.Count.ToString() + "</ArticleCount>";
+                                    sResultSet += "<ArticleCount>" + Math.Min(wAnswer.keyWord[i].item.Articles.Count, 10).ToString() + "</ArticleCount>";
                                     int MaxCount = 10;
                                     if (wAnswer.keyWord[i].item.Articles.Count < MaxCount)
                                     {

@@ -237,7 +237,7 @@ namespace WeChatProc.WeChatMsg
                             }
                             catch (Exception te) { sMsg = te.ToString(); }
                             WeChatAnwser Anser = Newtonsoft.Json.JsonConvert.DeserializeObject<WeChatAnwser>(sJsonData);
-                            for (int i = 0; i < Anser.keyWord.Count; i++)
+                            for (int i = 0; Anser != null && i < Anser.keyWord.Count; i++)
                             {
                                 if (Anser.keyWord[i].iType == 2)
                                 {

@@ -74,6 +74,7 @@ namespace WeChatProc.WeChatMsg
                 {
                     msg = "验证码发送失败";
                 }
+                ser.Close();
 
                 return msg.Length == 0 ? true : false;
             }

@@ -39,8 +39,8 @@ namespace WeChatProc.WeChatMsg
                     listValue.Add(s.value);
                 }
             }
-            if (listParam.Count > 0) keyArray = listParam.ToArray();
-            if (listValue.Count > 0) valueArray = listValue.ToArray();
+            keyArray = listParam.ToArray();
+            valueArray = listValue.ToArray();
 
             //排序
             Array.Sort(keyArray, valueArray);
@@ -49,7 +49,7 @@ namespace WeChatProc.WeChatMsg
             {
                 sb.Append(keyArray[i]).Append("=").Append(valueArray[i]).Append("&");
             }
-            string signParams = sb.ToString().Substring(0, sb.ToString().Length - 1);
+            string signParams = sb.ToString().Substring(0, Math.Max(sb.Length - 1, 0));
             StringBuilder sbSecond = new StringBuilder();
             sbSecond.Append(timeStamp.ToString());
             sbSecond.Append("12345678");

@@ -103,7 +103,7 @@ namespace WeChatProc.WeChatMsg
             card = new WeiXinJSSDKAddCardConfig();            
             card.cardid = ConfigurationManager.AppSettings["card_id"].ToString();
             int timestamp = ConvertDateTimeInt(DateTime.Now);
-            string nonceStr = "kjkjkjkjljkjjjjkj";
+            string nonceStr = Guid.NewGuid().ToString("N");
             string signstr = GetSignature1(Convert.ToInt64(timestamp), nonceStr, card.cardid, out msg);
             
             card.cardExt.nonce_str = nonceStr;

@@ -100,11 +100,12 @@ namespace WeChatProc.WeChatMsg
             string UrlParam = url.Replace("#","");
 
             //获取相同随机数
-            string noncestr = "kjkjkjkjljkjjjjkj";
+            string noncestr = Guid.NewGuid().ToString("N");
 
             if (UrlParam.Length == 0)
             {
                 msg = "url传递错误" + UrlParam;
+                return false;
             }
 
             //获取客户端签证

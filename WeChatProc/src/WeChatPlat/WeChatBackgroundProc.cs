@@ -67,19 +67,21 @@ namespace WeChatProc.WeChatPlat
             byte[] buf = System.Text.Encoding.UTF8.GetBytes(data);
             myRequest.ContentType = "application/x-www-form-urlencoded";
             myRequest.ContentLength = buf.Length;
-            Stream newStream = myRequest.GetRequestStream();
-            newStream.Write(buf, 0, buf.Length);
-            newStream.Close();
+            using (Stream requestStream = myRequest.GetRequestStream())
+            {
+                requestStream.Write(buf, 0, buf.Length);
+            }
 
-            WebResponse myResponse = myRequest.GetResponse();
-            Console.WriteLine(((HttpWebResponse)myResponse).StatusDescription);
-            newStream = myResponse.GetResponseStream();
-            StreamReader reader = new StreamReader(newStream);
-            string s = reader.ReadToEnd();
-            Console.WriteLine(s);
-            reader.Close();
-            newStream.Close();
-            myResponse.Close();
+            using (WebResponse myResponse = myRequest.GetResponse())
+            {
+                Console.WriteLine(((HttpWebResponse)myResponse).StatusDescription);
+                Stream newStream = myResponse.GetResponseStream();
+                StreamReader reader = new StreamReader(newStream);
+                string s = reader.ReadToEnd();
+                Console.WriteLine(s);
+                reader.Close();
+                newStream.Close();
+            }
             return true;
         }
 
@@ -111,17 +113,13 @@ namespace WeChatProc.WeChatPlat
                 WebRequest myRequest = WebRequest.Create(url);
                 myRequest.Method = "GET";
 
-                WebResponse myResponse = myRequest.GetResponse();
-                Stream receiveStream = myResponse.GetResponseStream();
-                StreamReader sr = new StreamReader(receiveStream);
+                using (WebResponse myResponse = myRequest.GetResponse())
+                using (StreamReader sr = new StreamReader(myResponse.GetResponseStream()))
+                {
+                    string result = sr.ReadToEnd();
 
-                string result = sr.ReadToEnd();
-
-                sr.Close();
-                receiveStream.Close();
-                myResponse.Close();
-
-                return result.ToString();
+                    return result.ToString();
+                }
             }
             catch (Exception ex)
             {
@@ -165,6 +163,7 @@ namespace WeChatProc.WeChatPlat
                 }
                 catch (Exception e)
                 {
+                    WriteErrorLog(e.ToString());
                     if (e is BravaLia.Pub.MyDbException)
                         throw e;
                 }
@@ -192,7 +191,7 @@ namespace WeChatProc.WeChatPlat
             msgJson = Newtonsoft.Json.JsonConvert.SerializeObject(appHtmlParam);
             CommonFunction.SendHttpPostRequest(out paymsg, newUrl, msgJson, out result);
             CrmAppInterface api = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(result);
-            if (api.apiStatus != 0)                
+            if (api != null && api.apiStatus != 0)                
                 msg = api.info;
             if (paymsg.Length > 0)//如果处理失败，加异常日志                
                 msg = paymsg;
@@ -292,7 +291,10 @@ namespace WeChatProc.WeChatPlat
                     {
                         updateparam.status = 3;
                     }
-                    UpadteSendTempLateMessage(updateparam, out msg);
+                    if (!UpadteSendTempLateMessage(updateparam, out msg))
+                    {
+                        WriteErrorLog("推送状态更新失败 billId=" + updateparam.billId + ",status=" + updateparam.status + "," + msg);
+                    }
                     msg = string.Empty;
                 }
             }
@@ -753,7 +755,7 @@ namespace WeChatProc.WeChatPlat
 
             CommonFunction.SendHttpPostRequest(out paymsg, newUrl, msgJson, out result);
             CrmAppInterface api = Newtonsoft.Json.JsonConvert.DeserializeObject<CrmAppInterface>(result);
-            if (api.apiStatus != 0)
+            if (api != null && api.apiStatus != 0)
                 msg = api.info;
             if (paymsg.Length > 0)//如果处理失败，加异常日志             
                 msg = paymsg;

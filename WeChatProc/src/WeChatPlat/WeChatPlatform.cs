@@ -1,4 +1,5 @@
 using BravaLia.Pub;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace WeChatProc.WeChatPlat
@@ -24,8 +25,9 @@ namespace WeChatProc.WeChatPlat
         static Thread autoRollBackTransThread;
         public static bool isInitiated = false;
         /// <summary>
-        /// 初始化数据
+        /// 初始化数据，同时只有一个线程进入，后台线程只启动一次
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void InitiateData()
         {
             if (!isInitiated)

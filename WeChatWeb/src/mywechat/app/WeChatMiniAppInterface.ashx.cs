@@ -85,7 +85,7 @@ namespace WeChatWeb
                 sReqData = WeChatProc.CommonFunction.JsonStringToObject(sReqData);
 
                 AppHtml5Interface appHtmlParam = JsonConvert.DeserializeObject<AppHtml5Interface>(sReqData);
-                string innerParam = appHtmlParam.data.ToString();
+                string innerParam = Convert.ToString(appHtmlParam.data);
                 innerParam = innerParam.Replace("\n","").Replace("\r","").Replace("\\","").Replace(" ","").Replace("\"{", "{").Replace("}\"", "}");
 
                 string verifystr = "YOUR_SIGN_KEY" + innerParam + appHtmlParam.timestamp.ToString() + appHtmlParam.unionid + "YOUR_SIGN_KEY";
@@ -97,7 +97,7 @@ namespace WeChatWeb
                 if (msg.Length <= 0)
                 {
                     Hashtable queryConditions = new Hashtable();
-                    foreach (KeyValuePair<string, JToken> pair in (appHtmlParam.data as JObject))
+                    foreach (KeyValuePair<string, JToken> pair in (appHtmlParam.data as JObject ?? new JObject()))
                     {
                         queryConditions.Add(pair.Key, pair.Value);
                     }
