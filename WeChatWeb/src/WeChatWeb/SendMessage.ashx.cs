@@ -121,6 +121,7 @@ namespace WeChatWeb
                 if (errMsg.Length > 0)
                 {
                     respContent = SpellFailXml("serverproc", errMsg);
+                    requestMessage = errMsg;
                 }
 
 

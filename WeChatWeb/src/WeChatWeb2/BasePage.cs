@@ -16,7 +16,7 @@ public class BasePage : System.Web.UI.Page
     {
         get
         {
-            if (_log != null)
+            if (_log == null)
                 _log = new LogWriter("UiPage");
             return _log;
         }

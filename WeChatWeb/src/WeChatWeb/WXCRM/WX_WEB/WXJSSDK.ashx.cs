@@ -218,7 +218,7 @@ namespace WXCRM.WX_WEB
                 }
                 else
                 {
-                    context.Response.Status = "响应成功";
+                    context.Response.Status = "200 OK";
 
                     CommonFunction.BfLog.Error("\r\n\r\n<--" + "function:" + context.Request["func"] + "id:" + AccessMaxValue + "<----" + "OPENID:" + context.Response.Status);
 
@@ -230,6 +230,7 @@ namespace WXCRM.WX_WEB
 
                 StringBuilder logStr = new StringBuilder();
                 logStr.Append("ljbb_web");
+                ProcException_Error(logStr, ex.ToString());
 
             }
         }
