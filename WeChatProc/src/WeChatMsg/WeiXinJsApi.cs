@@ -99,7 +99,7 @@ namespace WeChatProc.WeChatMsg
 
             string UrlParam = url.Replace("#","");
 
-            //获取相同随机数
+            //获取随机数，签名与页面用同一个
             string noncestr = Guid.NewGuid().ToString("N");
 
             if (UrlParam.Length == 0)
